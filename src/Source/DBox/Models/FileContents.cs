@@ -1,0 +1,7 @@
+namespace DropNet.Models
+{
+    public class FileContents
+    {
+        public byte[] Contents { get; set; }
+    }
+}

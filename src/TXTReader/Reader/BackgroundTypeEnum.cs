@@ -1,0 +1,8 @@
+namespace TXTReader.Reader
+{
+    public enum BackgroundTypeEnum
+    {
+        default_background,
+        customized_background
+    }
+}

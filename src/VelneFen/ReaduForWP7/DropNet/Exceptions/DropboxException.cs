@@ -1,0 +1,9 @@
+using System;
+
+namespace DropNet.Exceptions
+{
+    public class DropboxException : Exception
+    {
+        public DropboxException(string message) : base(message) { }
+    }
+}
