@@ -112,6 +112,7 @@ namespace TXTReader.Atom
                         var fileUri = String.Format(gutenbergTxtPathFormat[currentTxtPathFormatIndex], id);
 
                         HttpWebRequest req = (HttpWebRequest)WebRequest.Create(new Uri(fileUri, UriKind.Absolute));
+                        req.AllowReadStreamBuffering = true;
                         req.AllowAutoRedirect = true;
                         req.BeginGetResponse(new AsyncCallback((r) =>
                         {

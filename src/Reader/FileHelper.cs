@@ -791,7 +791,7 @@ namespace TXTReader.Reader
                                 string navMap = match.Value;
                                 var navMapElement = XDocument.Parse(navMap);
 
-                                var ncxParentPath = System.IO.Path.GetDirectoryName(bookInfo.NcxUri);
+                                var ncxParentPath = System.IO.Path.GetDirectoryName(bookInfo.NcxUri.Replace('\\', '/'));
 
                                 ParseNavPoint(navMapElement.Root, ncxParentPath, chapterSrcDict);
                             }

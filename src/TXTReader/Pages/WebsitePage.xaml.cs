@@ -140,6 +140,7 @@ namespace TXTReader.Pages
             try
             {
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(new Uri(e.Uri.AbsoluteUri, UriKind.Absolute));
+                request.AllowReadStreamBuffering = true;
                 request.AllowAutoRedirect = true;
                 request.BeginGetResponse(r =>
                 {

@@ -328,7 +328,7 @@ namespace TXTReader.Reader
 
         public static string GetBookTitle(string path)
         {
-            string title = Path.GetFileNameWithoutExtension(path);
+            string title = Path.GetFileNameWithoutExtension(path?.Replace('\\', '/'));
             if (title != null && title.EndsWith(".epub", StringComparison.OrdinalIgnoreCase))
             {
                 title = Path.GetFileNameWithoutExtension(title);

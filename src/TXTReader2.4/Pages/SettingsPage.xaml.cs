@@ -15,6 +15,7 @@ using DropNet;
 using DropNet.Models;
 using System.Windows.Threading;
 using System.Windows.Input;
+using System.Windows.Controls;
 using TXTReader.Translation;
 using Tomers.Phone.Controls;
 

@@ -37,6 +37,7 @@ namespace TXTReader.Reader
             }
             
             HttpWebRequest httpWebRequest = WebRequest.Create(_url) as HttpWebRequest;
+            httpWebRequest.AllowReadStreamBuffering = true;
             httpWebRequest.Method = METHOD_GET;
             httpWebRequest.BeginGetResponse(new AsyncCallback(GetResponseCallback), httpWebRequest);
         }

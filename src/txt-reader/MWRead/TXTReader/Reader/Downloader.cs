@@ -803,6 +803,7 @@ namespace TXTReader.Reader
             try
             {
                 var req = (HttpWebRequest)WebRequest.Create(new Uri(task.DownloadPath, UriKind.Absolute));
+                req.AllowReadStreamBuffering = true;
                 req.AllowAutoRedirect = true;
                 req.BeginGetResponse(r =>
                     {

@@ -1,0 +1,8 @@
+using System.Windows.Controls;
+
+namespace TXTReader.Controls
+{
+    public class TiltGrid : Grid
+    {
+    }
+}

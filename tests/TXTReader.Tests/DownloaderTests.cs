@@ -1,0 +1,93 @@
+using System.Net;
+using System.Text;
+using System.Windows.Threading;
+using Sites;
+using TXTReader.Reader;
+using TXTReader.Resources;
+using Xunit;
+
+namespace TXTReader.Tests
+{
+    public class DownloaderTests : PhoneTest
+    {
+        private readonly SitesServer sites = SitesServer.Start();
+
+        public DownloaderTests()
+        {
+            WebRequest.DefaultWebProxy = new WebProxy(sites.ProxyUri);
+            HttpClient.DefaultProxy = new WebProxy(sites.ProxyUri);
+            Dispatcher.Current.Attach();
+        }
+
+        public override void Dispose()
+        {
+            sites.Dispose();
+            base.Dispose();
+        }
+
+        // Queues the task and runs the phone's UI thread until the downloader is done with it.
+        private static DownloadTask Download(DownloadTask task)
+        {
+            Downloader.Singleton.AppendTask(task);
+            for (int i = 0; i < 60 && task.State != DownloadTaskStateEnum.Downloaded && task.State != DownloadTaskStateEnum.Failed; i++)
+            {
+                Dispatcher.Current.Wait(TimeSpan.FromSeconds(1));
+            }
+            return task;
+        }
+
+        private static DownloadTask Gutenberg(int number, string title)
+        {
+            DownloadTask task = new DownloadTask();
+            task.DownloadTaskType = DownloadTaskTypeEnum.Gutenberg;
+            task.DownloadPath = "http://m.gutenberg.org/ebooks/" + number + ".opds";
+            task.Title = title;
+            return task;
+        }
+
+        private static string ReadBook(string name)
+        {
+            using (StreamReader reader = new StreamReader(FileHelper.NewIsolatedStorageFileStream(name, FileMode.Open)))
+            {
+                return reader.ReadToEnd();
+            }
+        }
+
+        [Fact]
+        public void GutenbergBooksGetValidAndUniqueFileNames()
+        {
+            DownloadTask first = Download(Gutenberg(1342, "Pride: and/Prejudice?"));
+            DownloadTask second = Download(Gutenberg(1661, "Pride: and/Prejudice?"));
+            DownloadTask third = Download(Gutenberg(74, new string('x', 200)));
+
+            string longName = new string('x', FileHelper.MaxFileNameLength - 4) + ".txt";
+            Assert.Equal(new[] { "Pride  and Prejudice(2).txt", "Pride  and Prejudice.txt", longName },
+                FileHelper.GetAllFileInfos().Select(f => f.Name).OrderBy(n => n, StringComparer.Ordinal));
+            Assert.Equal(DownloadTaskStateEnum.Downloaded, second.State);
+            Assert.Equal(DownloadTaskHealthEnum.Normal, first.Health);
+            Assert.Equal(DownloadTaskHealthEnum.Warning, third.Health);
+            Assert.Equal(AppResources.Other_FileNameTooLong, third.Message);
+            Assert.Equal(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "data", "gutenberg", "Fiction", "1342.txt")),
+                ReadBook("Pride  and Prejudice.txt"));
+            Assert.Equal("Pride  and Prejudice(2)", FileHelper.GetBookInfo("ROOT\\Pride  and Prejudice(2).txt").Title);
+        }
+
+        [Fact]
+        public void WebsiteTextInGbkIsSavedAsUtf8()
+        {
+            HttpWebRequest request = WebRequest.CreateHttp("http://books.example/peach-blossom-spring.txt");
+            request.AllowReadStreamBuffering = true;
+            DownloadTask task = new DownloadTask();
+            task.DownloadTaskType = DownloadTaskTypeEnum.Website;
+            task.DownloadPath = request.RequestUri.AbsoluteUri;
+            task.Title = "Peach Blossom Spring";
+            task.FileType = DownloadTaskFileTypeEnum.TXT;
+            task.WebResponse = (HttpWebResponse)request.GetResponse();
+
+            Assert.Equal(DownloadTaskStateEnum.Downloaded, Download(task).State);
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+            byte[] gbk = File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "data", "web", "books.example", "peach-blossom-spring.txt"));
+            Assert.Equal(Encoding.GetEncoding(936).GetString(gbk), ReadBook("Peach Blossom Spring.txt"));
+        }
+    }
+}
