@@ -77,7 +77,7 @@ namespace Phone
                     if (words.Length == 1) return Launch();
                     string tile = Tiles().Split('\n').FirstOrDefault(t => t.StartsWith(words[1] + " ", StringComparison.Ordinal) || t.Contains(" " + words[1] + " "));
                     if (tile == null) return "no tile " + words[1];
-                    string uri = tile.Substring(tile.LastIndexOf(' ') + 1);
+                    string uri = tile.Substring(tile.IndexOf(" /", StringComparison.Ordinal) + 1);
                     return Launch(uri == "/" ? null : uri);
                 case "tiles":
                     return Tiles();

@@ -189,23 +189,38 @@ namespace System.IO.IsolatedStorage
             }
         }
 
+        // The phone saves at exit from another thread than the app's: each use takes the lock.
         public object this[string key]
         {
-            get { return values[key]; }
-            set { values[key] = value; }
+            get { lock (values) { return values[key]; } }
+            set { lock (values) { values[key] = value; } }
         }
 
         public bool Contains(string key)
         {
-            return values.ContainsKey(key);
+            lock (values)
+            {
+                return values.ContainsKey(key);
+            }
         }
 
         public bool Remove(string key)
         {
-            return values.Remove(key);
+            lock (values)
+            {
+                return values.Remove(key);
+            }
         }
 
         public void Save()
+        {
+            lock (values)
+            {
+                Write();
+            }
+        }
+
+        private void Write()
         {
             Type[] types = values.Values.Where(v => v != null).Select(v => v.GetType()).Distinct().ToArray();
             Directory.CreateDirectory(Path.GetDirectoryName(file));

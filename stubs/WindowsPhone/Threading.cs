@@ -212,6 +212,7 @@ namespace System.Windows.Threading
             Stopwatch sw = Stopwatch.StartNew();
             while (sw.Elapsed < timeout)
             {
+                if (thread != null && !thread.IsAlive) return true;
                 long before;
                 lock (gate)
                 {

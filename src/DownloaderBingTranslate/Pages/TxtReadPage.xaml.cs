@@ -525,6 +525,7 @@ namespace TXTReader.Pages
                 pageInfoCenter.PageTrimmingSide = TrimmingSideType.BOTTOM;
                 pageBoundedTextBlockCenter.TrimmingSide = pageInfoCenter.PageTrimmingSide;
                 pageBoundedTextBlockCenter.Text = pageInfoCenter.BlockContent;
+                pageBoundedTextBlockCenter.InvalidateMeasure();
             }
         }
 

@@ -1,6 +1,7 @@
 // Stand-in for Silverlight's storyboards (System.Windows.Media.Animation): a storyboard sets its start
 // values when it begins and its end values when its duration has passed on the UI clock, then raises
-// Completed; FillBehavior Stop hands the properties back to their own values. Nothing in between.
+// Completed; FillBehavior Stop hands the properties back to their own values, and a value set after the
+// end replaces the one held. Nothing in between.
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Markup;
@@ -149,6 +150,11 @@ namespace System.Windows.Media.Animation
         internal FrameworkElement NameScopeOwner;
 
         public List<Timeline> Children { get; } = new List<Timeline>();
+
+        internal bool IsRunning
+        {
+            get { return timer != null; }
+        }
 
         public static void SetTarget(Timeline timeline, DependencyObject target) { timeline.SetValue(TargetProperty, target); }
         public static void SetTargetName(Timeline element, string name) { element.SetValue(TargetNameProperty, name); }

@@ -662,7 +662,9 @@ namespace System.Windows.Controls
             {
                 c.Measure(new Size(Span(widths, Clamp(GetColumn(c), cols.Length), (int)c.GetValue(ColumnSpanProperty)), Span(heights, Clamp(GetRow(c), rows.Length), (int)c.GetValue(RowSpanProperty))));
             }
-            return new Size(Span(widths, 0, widths.Length), Span(heights, 0, heights.Length));
+            // stars share the space in arrange; measured, they want no more than their content wants
+            return new Size(Math.Min(Span(widths, 0, widths.Length), Span(Sizes(cols, autoWidths, double.PositiveInfinity), 0, cols.Length)),
+                Math.Min(Span(heights, 0, heights.Length), Span(Sizes(rows, autoHeights, double.PositiveInfinity), 0, rows.Length)));
         }
 
         protected override Size ArrangeOverride(Size finalSize)
@@ -859,6 +861,12 @@ namespace System.Windows.Controls
         {
             Maximum = 10;
         }
+
+        // the phone's slider template: a track the finger can reach
+        protected override Size MeasureOverride(Size availableSize)
+        {
+            return new Size(0, 84);
+        }
     }
 
     public class SelectionChangedEventArgs : RoutedEventArgs
@@ -1047,6 +1055,11 @@ namespace System.Windows.Controls
         internal override ContentControl CreateContainer()
         {
             return new ListBoxItem();
+        }
+
+        // The stand-in does not scroll lists: every item is where layout put it.
+        public void ScrollIntoView(object item)
+        {
         }
     }
 }

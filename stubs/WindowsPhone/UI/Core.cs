@@ -167,6 +167,8 @@ namespace System.Windows
         {
             object old = GetValue(dp);
             local[dp] = value;
+            // a storyboard that has run to its end holds its value only until a new one is set
+            if (animated != null && animated.TryGetValue(dp, out KeyValuePair<object, object> a) && a.Key is Media.Animation.Storyboard && !((Media.Animation.Storyboard)a.Key).IsRunning) animated.Remove(dp);
             Changed(dp, old);
         }
 

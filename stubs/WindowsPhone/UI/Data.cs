@@ -70,6 +70,7 @@ namespace System.Windows.Data
                     ? (target.VisualParent == null ? null : target.VisualParent.GetValue(FrameworkElement.DataContextProperty))
                     : target.DataContext;
             }
+            bool hasSource = value != null;
             string path = binding.Path == null ? "" : binding.Path.Path;
             foreach (string part in path.Split(new[] { '.' }, StringSplitOptions.RemoveEmptyEntries))
             {
@@ -82,7 +83,8 @@ namespace System.Windows.Data
                 PropertyInfo p = value.GetType().GetProperty(part);
                 value = p == null ? null : p.GetValue(value, null);
             }
-            if (binding.Converter != null) value = binding.Converter.Convert(value, property.PropertyType, binding.ConverterParameter, CultureInfo.CurrentCulture);
+            // Without a source (an item template not yet given its item) Silverlight does not call the converter.
+            if (binding.Converter != null && hasSource) value = binding.Converter.Convert(value, property.PropertyType, binding.ConverterParameter, CultureInfo.CurrentCulture);
             if (value != null && property.PropertyType == typeof(string) && !(value is string)) value = value.ToString();
             target.SetLocal(property, Xaml.XamlLoader.ConvertValue(value, property.PropertyType));
         }

@@ -377,6 +377,8 @@ namespace Microsoft.Phone.Controls
             {
                 LayoutManager.ScreenSize = screen;
                 InvalidateAll(this);
+                // a page on the screen is laid out at its new size before it hears of the turn
+                if (page.IsLoaded) LayoutManager.Update();
             }
             page.ChangeOrientation(landscape ? PageOrientation.LandscapeLeft : PageOrientation.PortraitUp);
         }

@@ -200,7 +200,7 @@ namespace Microsoft.Phone
             switch (verb)
             {
                 case "tap":
-                    Tap(arg);
+                    Tap(command.Substring(verb.Length).Trim());
                     return;
                 case "menu":
                     Menu(arg, rest);
@@ -314,7 +314,7 @@ namespace Microsoft.Phone
             if (fe == null) return true;
             Point p = Position(e);
             Size screen = LayoutManager.ScreenSize;
-            return p.X < screen.Width && p.Y < screen.Height && p.X + fe.ActualWidth > 0 && p.Y + fe.ActualHeight > 0;
+            return fe.ActualWidth > 0 && fe.ActualHeight > 0 && p.X < screen.Width && p.Y < screen.Height && p.X + fe.ActualWidth > 0 && p.Y + fe.ActualHeight > 0;
         }
 
         private static void Hittable(UIElement e)
@@ -379,7 +379,11 @@ namespace Microsoft.Phone
             Hittable(box);
             box.Focus();
             if (box is PasswordBox) ((PasswordBox)box).Password = text;
-            else ((TextBox)box).Text = text;
+            else
+            {
+                ((TextBox)box).Text = text;
+                ((TextBox)box).Select(text.Length, 0);
+            }
         }
 
         private static void Slide(Slider slider, double value)
@@ -433,11 +437,11 @@ namespace Microsoft.Phone
         private static bool Covers(UIElement e)
         {
             FrameworkElement fe = e as FrameworkElement, parent = e.VisualParent as FrameworkElement;
-            if (fe == null || parent == null || !Shown(e) || fe.ActualWidth < parent.ActualWidth - 1 || fe.ActualHeight < parent.ActualHeight - 1) return false;
+            if (fe == null || parent == null || fe.Opacity < 1 || fe.ActualWidth < parent.ActualWidth - 1 || fe.ActualHeight < parent.ActualHeight - 1) return false;
             foreach (UIElement x in new[] { e }.Concat(e.VisualChildren.Take(1)))
             {
                 object background = x is Panel ? ((Panel)x).Background : x is Control ? ((Control)x).Background : x is Border ? ((Border)x).Background : null;
-                if (background is ImageBrush || (background is SolidColorBrush && ((SolidColorBrush)background).Color.A == 255)) return true;
+                if (background is ImageBrush || (background is SolidColorBrush && ((SolidColorBrush)background).Color.A == 255)) return Shown(e);
             }
             return false;
         }
@@ -451,7 +455,7 @@ namespace Microsoft.Phone
         /// <summary>What the user sees of an element: its text and state, with its unnamed parts' texts.</summary>
         private static string Text(UIElement e, bool top, bool inItem)
         {
-            if (!Shown(e) || (!top && !inItem && (Named(e) || IsList(e) || e is ButtonBase))) return "";
+            if (!Shown(e) || (!top && !inItem && (Named(e) || IsList(e) || e is ButtonBase || e is WebBrowser))) return "";
             List<string> parts = new List<string>();
             TextBox box = e as TextBox;
             if (e is TextBlock) parts.Add(string.Join("\n    ", ((TextBlock)e).ShownLines()));
@@ -501,7 +505,8 @@ namespace Microsoft.Phone
             {
                 string t = Text(e, true, false);
                 if (t.Length == 0 && e is ButtonBase) t = "(button)";
-                if (t.Length > 0) s.Append(Named(e) ? fe.Name : "button").Append(": ").Append(t).Append('\n');
+                if (t.Length == 0 && e is Image && e.HasMouseHandlers) t = "(image)";
+                if (t.Length > 0) s.Append(Named(e) ? fe.Name + ": " : e is ButtonBase ? "button: " : "").Append(t).Append('\n');
                 if (e is ListPicker) return;
             }
             foreach (UIElement c in Uncovered(e)) Print(c, s);

@@ -117,6 +117,12 @@ namespace Microsoft.Phone.Controls
     public class ToggleSwitch : ToggleButton
     {
         public object Header { get; set; }
+
+        // Its header above the switch: two lines of text.
+        protected override Size MeasureOverride(Size availableSize)
+        {
+            return new Size(availableSize.Width, FontSize * 8 / 3 + 24);
+        }
     }
 
     public class ListPickerItem : ContentControl
@@ -143,6 +149,12 @@ namespace Microsoft.Phone.Controls
         {
             base.Regenerate();
             if (base.SelectedItem == null && CurrentItems().Count > 0) SelectedIndex = 0;
+        }
+
+        // Closed, it shows one item in one box: its items lie on top of each other.
+        internal override Panel CreatePanel()
+        {
+            return new Grid();
         }
     }
 }

@@ -625,6 +625,7 @@ namespace TXTReader.Pages
 
                 SettingHelper.RemoveFromRecentList(FileHelper.GetRealFilePath(info.Name));
                 SettingHelper.RemoveSetting(FileHelper.GetRealFilePath(info.Name));
+                ((App)Application.Current).MostRecentThumnail = null;
                 UpdateRecentPage();
 
                 string uri = GetBookNavigationUri(FileHelper.GetRealFilePath(info.Name), true);
