@@ -7,7 +7,7 @@ namespace TXTReader.Tests
     /// <summary>A phone with the app installed, reaching the Sites stand-in; tests drive it as a user would.</summary>
     public abstract class PhoneSession : IDisposable
     {
-        protected readonly string Storage = Path.Combine(Path.GetTempPath(), "txtreader-phone", Guid.NewGuid().ToString("N"));
+        protected readonly string Storage = Path.Combine(Path.GetTempPath(), "txtreader-phone", Guid.NewGuid().ToString("N"), "store");
         protected readonly SitesServer Sites = SitesServer.Start();
         protected readonly PhoneHost Phone;
 
@@ -42,7 +42,7 @@ namespace TXTReader.Tests
         {
             Phone.Dispose();
             Sites.Dispose();
-            Directory.Delete(Storage, true);
+            Directory.Delete(Path.GetDirectoryName(Storage), true);
         }
     }
 }

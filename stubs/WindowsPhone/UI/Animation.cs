@@ -52,8 +52,6 @@ namespace System.Windows.Media.Animation
     {
         public double? From { get; set; }
         public double? To { get; set; }
-        public double? By { get; set; }
-        public object EasingFunction { get; set; }
 
         internal override object StartValue(object current)
         {
@@ -62,9 +60,7 @@ namespace System.Windows.Media.Animation
 
         internal override object EndValue(object current)
         {
-            if (To.HasValue) return To.Value;
-            double start = From.HasValue ? From.Value : Convert.ToDouble(current);
-            return By.HasValue ? start + By.Value : start;
+            return To.HasValue ? To.Value : current;
         }
     }
 
@@ -75,10 +71,6 @@ namespace System.Windows.Media.Animation
     }
 
     public class EasingDoubleKeyFrame : DoubleKeyFrame
-    {
-    }
-
-    public class LinearDoubleKeyFrame : DoubleKeyFrame
     {
     }
 

@@ -223,10 +223,6 @@ namespace System.Windows.Controls
         }
     }
 
-    public class CheckBox : ToggleButton
-    {
-    }
-
     public class RadioButton : ToggleButton
     {
         public string GroupName { get; set; }
@@ -423,8 +419,6 @@ namespace System.Windows.Controls
 
         public bool IsReadOnly { get; set; }
 
-        public bool AcceptsReturn { get; set; }
-
         public int SelectionStart
         {
             get { return selectionStart; }
@@ -442,14 +436,12 @@ namespace System.Windows.Controls
             get { return Text.Substring(selectionStart, selectionLength); }
         }
 
-        public event TextChangedEventHandler TextChanged;
         public event RoutedEventHandler SelectionChanged;
 
         private void OnTextChanged()
         {
             selectionStart = Math.Min(selectionStart, Text.Length);
             selectionLength = Math.Min(selectionLength, Text.Length - selectionStart);
-            if (TextChanged != null) TextChanged(this, new TextChangedEventArgs());
         }
 
         public void Select(int start, int length)
@@ -474,12 +466,6 @@ namespace System.Windows.Controls
             return new Size(availableSize.Width, lines * FontSize * 4 / 3 + 24);
         }
     }
-
-    public class TextChangedEventArgs : RoutedEventArgs
-    {
-    }
-
-    public delegate void TextChangedEventHandler(object sender, TextChangedEventArgs e);
 
     public class PasswordBox : Control
     {

@@ -120,11 +120,6 @@ namespace System.Windows
             get { return System.Windows.Threading.Dispatcher.Current; }
         }
 
-        public bool CheckAccess()
-        {
-            return Dispatcher.CheckAccess();
-        }
-
         /// <summary>The object inherited values come from (the parent element).</summary>
         internal virtual DependencyObject InheritanceParent
         {
@@ -151,12 +146,6 @@ namespace System.Windows
             return dp.Metadata.DefaultValue;
         }
 
-        public object ReadLocalValue(DependencyProperty dp)
-        {
-            object v;
-            return local.TryGetValue(dp, out v) ? v : DependencyProperty.UnsetValue;
-        }
-
         public void SetValue(DependencyProperty dp, object value)
         {
             if (Bindings != null) Bindings.Remove(dp);
@@ -169,14 +158,6 @@ namespace System.Windows
             local[dp] = value;
             // a storyboard that has run to its end holds its value only until a new one is set
             if (animated != null && animated.TryGetValue(dp, out KeyValuePair<object, object> a) && a.Key is Media.Animation.Storyboard && !((Media.Animation.Storyboard)a.Key).IsRunning) animated.Remove(dp);
-            Changed(dp, old);
-        }
-
-        public void ClearValue(DependencyProperty dp)
-        {
-            object old = GetValue(dp);
-            local.Remove(dp);
-            if (Bindings != null) Bindings.Remove(dp);
             Changed(dp, old);
         }
 

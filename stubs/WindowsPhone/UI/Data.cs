@@ -19,28 +19,10 @@ namespace System.Windows.Data
         object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture);
     }
 
-    public enum BindingMode
-    {
-        OneWay,
-        OneTime,
-        TwoWay
-    }
-
     public class Binding
     {
-        public Binding()
-        {
-        }
-
-        public Binding(string path)
-        {
-            Path = new PropertyPath(path);
-        }
-
         public PropertyPath Path { get; set; }
-        public BindingMode Mode { get; set; }
         public IValueConverter Converter { get; set; }
-        public object ConverterParameter { get; set; }
         public object Source { get; set; }
     }
 
@@ -84,7 +66,7 @@ namespace System.Windows.Data
                 value = p == null ? null : p.GetValue(value, null);
             }
             // Without a source (an item template not yet given its item) Silverlight does not call the converter.
-            if (binding.Converter != null && hasSource) value = binding.Converter.Convert(value, property.PropertyType, binding.ConverterParameter, CultureInfo.CurrentCulture);
+            if (binding.Converter != null && hasSource) value = binding.Converter.Convert(value, property.PropertyType, null, CultureInfo.CurrentCulture);
             if (value != null && property.PropertyType == typeof(string) && !(value is string)) value = value.ToString();
             target.SetLocal(property, Xaml.XamlLoader.ConvertValue(value, property.PropertyType));
         }

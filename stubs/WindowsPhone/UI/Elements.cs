@@ -165,16 +165,6 @@ namespace System.Windows
             Offset = new Point(finalRect.X, finalRect.Y);
         }
 
-        public bool CaptureMouse()
-        {
-            return true;
-        }
-
-        public void ReleaseMouseCapture()
-        {
-            if (LostMouseCapture != null) LostMouseCapture(this, new MouseEventArgs());
-        }
-
         /// <summary>Raises a routed event here and on the ancestors until handled.</summary>
         internal static void Route<T>(UIElement source, Func<UIElement, Delegate> handlerOf, T args) where T : RoutedEventArgs
         {
@@ -231,7 +221,6 @@ namespace System.Windows
         public static readonly DependencyProperty WidthProperty = DependencyProperty.Reg("Width", typeof(double), typeof(FrameworkElement), double.NaN, measure: true);
         public static readonly DependencyProperty HeightProperty = DependencyProperty.Reg("Height", typeof(double), typeof(FrameworkElement), double.NaN, measure: true);
         public static readonly DependencyProperty MaxHeightProperty = DependencyProperty.Reg("MaxHeight", typeof(double), typeof(FrameworkElement), double.PositiveInfinity, measure: true);
-        public static readonly DependencyProperty MaxWidthProperty = DependencyProperty.Reg("MaxWidth", typeof(double), typeof(FrameworkElement), double.PositiveInfinity, measure: true);
         public static readonly DependencyProperty MarginProperty = DependencyProperty.Reg("Margin", typeof(Thickness), typeof(FrameworkElement), new Thickness(), measure: true);
         public static readonly DependencyProperty HorizontalAlignmentProperty = DependencyProperty.Reg("HorizontalAlignment", typeof(HorizontalAlignment), typeof(FrameworkElement), HorizontalAlignment.Stretch, measure: true);
         public static readonly DependencyProperty VerticalAlignmentProperty = DependencyProperty.Reg("VerticalAlignment", typeof(VerticalAlignment), typeof(FrameworkElement), VerticalAlignment.Stretch, measure: true);
@@ -259,12 +248,6 @@ namespace System.Windows
         {
             get { return (double)GetValue(MaxHeightProperty); }
             set { SetValue(MaxHeightProperty, value); }
-        }
-
-        public double MaxWidth
-        {
-            get { return (double)GetValue(MaxWidthProperty); }
-            set { SetValue(MaxWidthProperty, value); }
         }
 
         public Thickness Margin
@@ -331,7 +314,6 @@ namespace System.Windows
 
         public event RoutedEventHandler Loaded;
         public event RoutedEventHandler Unloaded;
-        public event SizeChangedEventHandler SizeChanged;
 
         internal void RaiseLoaded()
         {
@@ -375,19 +357,16 @@ namespace System.Windows
             double h = Math.Max(0, availableSize.Height - m.Top - m.Bottom);
             if (!double.IsNaN(Width)) w = Width;
             if (!double.IsNaN(Height)) h = Height;
-            w = Math.Min(w, MaxWidth);
             h = Math.Min(h, MaxHeight);
             Size d = MeasureOverride(new Size(w, h));
             if (!double.IsNaN(Width)) d.Width = Width;
             if (!double.IsNaN(Height)) d.Height = Height;
-            d.Width = Math.Min(d.Width, MaxWidth);
             d.Height = Math.Min(d.Height, MaxHeight);
             return new Size(d.Width + m.Left + m.Right, d.Height + m.Top + m.Bottom);
         }
 
         internal override void ArrangeCore(Rect r, bool collapsed)
         {
-            double oldW = ActualWidth, oldH = ActualHeight;
             if (collapsed)
             {
                 Offset = new Point(r.X, r.Y);
@@ -399,7 +378,6 @@ namespace System.Windows
             double dw = Math.Max(0, DesiredSize.Width - m.Left - m.Right), dh = Math.Max(0, DesiredSize.Height - m.Top - m.Bottom);
             double w = !double.IsNaN(Width) ? Width : HorizontalAlignment == HorizontalAlignment.Stretch ? Math.Max(aw, dw) : Math.Min(dw, aw);
             double h = !double.IsNaN(Height) ? Height : VerticalAlignment == VerticalAlignment.Stretch ? Math.Max(ah, dh) : Math.Min(dh, ah);
-            w = Math.Min(w, MaxWidth);
             h = Math.Min(h, MaxHeight);
             double x = HorizontalAlignment == HorizontalAlignment.Center ? (aw - w) / 2 : HorizontalAlignment == HorizontalAlignment.Right ? aw - w : 0;
             double y = VerticalAlignment == VerticalAlignment.Center ? (ah - h) / 2 : VerticalAlignment == VerticalAlignment.Bottom ? ah - h : 0;
@@ -407,7 +385,6 @@ namespace System.Windows
             ActualWidth = w;
             ActualHeight = h;
             ArrangeOverride(new Size(w, h));
-            if ((oldW != w || oldH != h) && SizeChanged != null) SizeChanged(this, new SizeChangedEventArgs());
         }
 
         protected virtual Size MeasureOverride(Size availableSize)
@@ -431,12 +408,6 @@ namespace System.Windows
             return finalSize;
         }
     }
-
-    public class SizeChangedEventArgs : RoutedEventArgs
-    {
-    }
-
-    public delegate void SizeChangedEventHandler(object sender, SizeChangedEventArgs e);
 
     /// <summary>Runs measure and arrange over the phone's screen when something changed, then raises Loaded.</summary>
     internal static class LayoutManager
@@ -531,10 +502,6 @@ namespace System.Windows
         public object Value { get; set; }
     }
 
-    public class StartupEventArgs : EventArgs
-    {
-    }
-
     public class ApplicationUnhandledExceptionEventArgs : EventArgs
     {
         public ApplicationUnhandledExceptionEventArgs(Exception e)
@@ -572,18 +539,10 @@ namespace System.Windows
         }
 
         public event EventHandler<ApplicationUnhandledExceptionEventArgs> UnhandledException;
-        public event StartupEventHandler Startup;
-        public event EventHandler Exit;
 
         internal void RaiseUnhandledException(Exception e)
         {
             if (UnhandledException != null) UnhandledException(this, new ApplicationUnhandledExceptionEventArgs(e));
-        }
-
-        /// <summary>Host: the app is closing.</summary>
-        public void RaiseExit()
-        {
-            if (Exit != null) Exit(this, EventArgs.Empty);
         }
 
         public static void LoadComponent(object component, Uri resourceLocator)
@@ -598,8 +557,6 @@ namespace System.Windows
             }
         }
     }
-
-    public delegate void StartupEventHandler(object sender, StartupEventArgs e);
 
     public enum MessageBoxButton
     {

@@ -37,7 +37,6 @@ namespace System.Windows.Media
         public static Color Black { get { return Color.FromArgb(255, 0, 0, 0); } }
         public static Color White { get { return Color.FromArgb(255, 255, 255, 255); } }
         public static Color Red { get { return Color.FromArgb(255, 255, 0, 0); } }
-        public static Color Gray { get { return Color.FromArgb(255, 128, 128, 128); } }
         public static Color Transparent { get { return Color.FromArgb(0, 255, 255, 255); } }
     }
 
@@ -121,8 +120,6 @@ namespace System.Windows.Media
     public static class FontWeights
     {
         public static FontWeight Normal { get { return new FontWeight { Weight = 400 }; } }
-        public static FontWeight SemiBold { get { return new FontWeight { Weight = 600 }; } }
-        public static FontWeight Bold { get { return new FontWeight { Weight = 700 }; } }
     }
 
     public class Transform : DependencyObject
@@ -154,12 +151,6 @@ namespace System.Windows.Media
     public class PlaneProjection : Projection
     {
         public static readonly DependencyProperty RotationYProperty = DependencyProperty.Reg("RotationY", typeof(double), typeof(PlaneProjection), 0.0);
-
-        public double RotationY
-        {
-            get { return (double)GetValue(RotationYProperty); }
-            set { SetValue(RotationYProperty, value); }
-        }
     }
 }
 

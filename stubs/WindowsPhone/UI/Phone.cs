@@ -29,24 +29,15 @@ namespace System.Windows
         static Theme()
         {
             Resources["PhoneFontFamilyNormal"] = new FontFamily("Segoe WP");
-            Resources["PhoneFontFamilySemiLight"] = new FontFamily("Segoe WP SemiLight");
-            Resources["PhoneFontSizeSmall"] = 18.667;
             Resources["PhoneFontSizeNormal"] = 20.0;
-            Resources["PhoneFontSizeMedium"] = 22.667;
-            Resources["PhoneFontSizeLarge"] = 32.0;
-            Resources["PhoneFontSizeExtraLarge"] = 42.667;
             Resources["PhoneForegroundBrush"] = new SolidColorBrush(Colors.White);
             Resources["PhoneBackgroundBrush"] = new SolidColorBrush(Colors.Black);
             Resources["PhoneAccentBrush"] = new SolidColorBrush(Color.FromArgb(255, 27, 161, 226));
             Resources["PhoneChromeBrush"] = new SolidColorBrush(Color.FromArgb(255, 31, 31, 31));
-            Resources["PhoneSubtleBrush"] = new SolidColorBrush(Color.FromArgb(153, 255, 255, 255));
             Resources["PhoneTextNormalStyle"] = TextStyle(20, "Segoe WP", Colors.White);
             Resources["PhoneTextSubtleStyle"] = TextStyle(20, "Segoe WP", Color.FromArgb(153, 255, 255, 255));
-            Resources["PhoneTextSmallStyle"] = TextStyle(18.667, "Segoe WP", Color.FromArgb(153, 255, 255, 255));
             Resources["PhoneTextLargeStyle"] = TextStyle(32, "Segoe WP SemiLight", Colors.White);
-            Resources["PhoneTextExtraLargeStyle"] = TextStyle(42.667, "Segoe WP SemiLight", Colors.White);
             Resources["PhoneTextTitle1Style"] = TextStyle(56, "Segoe WP SemiLight", Colors.White);
-            Resources["PhoneTextTitle2Style"] = TextStyle(32, "Segoe WP SemiLight", Colors.White);
         }
 
         private static Style TextStyle(double size, string family, Color foreground)
@@ -147,16 +138,11 @@ namespace System.Windows.Navigation
 
     public sealed class NavigationService
     {
-        private readonly PhoneApplicationFrameBase frame;
+        private readonly Microsoft.Phone.Controls.PhoneApplicationFrame frame;
 
-        internal NavigationService(PhoneApplicationFrameBase frame)
+        internal NavigationService(Microsoft.Phone.Controls.PhoneApplicationFrame frame)
         {
             this.frame = frame;
-        }
-
-        public bool CanGoBack
-        {
-            get { return frame.CanGoBack; }
         }
 
         public bool Navigate(Uri source)
@@ -167,106 +153,6 @@ namespace System.Windows.Navigation
         public void GoBack()
         {
             frame.GoBack();
-        }
-    }
-
-    /// <summary>The frame's navigation (the base keeps the names of the phone's PhoneApplicationFrame free).</summary>
-    public class PhoneApplicationFrameBase : ContentControl
-    {
-        internal readonly List<KeyValuePair<Uri, Microsoft.Phone.Controls.PhoneApplicationPage>> BackStack = new List<KeyValuePair<Uri, Microsoft.Phone.Controls.PhoneApplicationPage>>();
-        internal Uri CurrentSource;
-
-        public bool CanGoBack
-        {
-            get { return BackStack.Count > 0; }
-        }
-
-        /// <summary>Host: set when the app has gone back from its first page.</summary>
-        internal bool Closed;
-
-        public bool Navigate(Uri source)
-        {
-            Dispatcher.BeginInvoke(() => Show(source, null, NavigationMode.New));
-            return true;
-        }
-
-        public void GoBack()
-        {
-            Dispatcher.BeginInvoke(() =>
-            {
-                if (BackStack.Count == 0) return;
-                KeyValuePair<Uri, Microsoft.Phone.Controls.PhoneApplicationPage> back = BackStack[BackStack.Count - 1];
-                BackStack.RemoveAt(BackStack.Count - 1);
-                Show(back.Key, back.Value, NavigationMode.Back);
-            });
-        }
-
-        internal Microsoft.Phone.Controls.PhoneApplicationPage Page
-        {
-            get { return Content as Microsoft.Phone.Controls.PhoneApplicationPage; }
-        }
-
-        private void Show(Uri source, Microsoft.Phone.Controls.PhoneApplicationPage page, NavigationMode mode)
-        {
-            Microsoft.Phone.Controls.PhoneApplicationPage old = Page;
-            if (page == null) page = Create(source);
-            if (old != null)
-            {
-                old.CallNavigatedFrom(new NavigationEventArgs(page, source) { NavigationMode = mode });
-                if (mode == NavigationMode.New) BackStack.Add(new KeyValuePair<Uri, Microsoft.Phone.Controls.PhoneApplicationPage>(CurrentSource, old));
-            }
-            CurrentSource = source;
-            page.Frame = this;
-            page.Query = Query(source);
-            Content = page;
-            ((Microsoft.Phone.Controls.PhoneApplicationFrame)this).UpdateOrientation();
-            page.CallNavigatedTo(new NavigationEventArgs(page, source) { NavigationMode = mode });
-        }
-
-        private static IDictionary<string, string> Query(Uri uri)
-        {
-            Dictionary<string, string> q = new Dictionary<string, string>();
-            string s = uri.OriginalString;
-            int mark = s.IndexOf('?');
-            if (mark < 0) return q;
-            foreach (string pair in s.Substring(mark + 1).Split('&'))
-            {
-                int eq = pair.IndexOf('=');
-                if (eq > 0) q[pair.Substring(0, eq)] = Uri.UnescapeDataString(pair.Substring(eq + 1));
-            }
-            return q;
-        }
-
-        /// <summary>Finds the page whose XAML has the URI's file name, in a folder named Pages.</summary>
-        private static Microsoft.Phone.Controls.PhoneApplicationPage Create(Uri uri)
-        {
-            string path = uri.OriginalString.Split('?')[0];
-            Assembly app = Application.Current.GetType().Assembly;
-            string resource = app.GetManifestResourceNames().FirstOrDefault(n => ("/" + n).EndsWith(path, StringComparison.OrdinalIgnoreCase));
-            if (resource == null) throw new InvalidOperationException("No XAML page at " + path);
-            using (Stream s = app.GetManifestResourceStream(resource))
-            {
-                string cls = XDocument.Load(s).Root.Attribute(XName.Get("Class", "http://schemas.microsoft.com/winfx/2006/xaml")).Value;
-                return (Microsoft.Phone.Controls.PhoneApplicationPage)Activator.CreateInstance(app.GetType(cls));
-            }
-        }
-
-        /// <summary>Host: the user pressed the back key.</summary>
-        internal void BackKey()
-        {
-            Microsoft.Phone.Controls.PhoneApplicationPage page = Page;
-            CancelEventArgs e = new CancelEventArgs();
-            if (page != null) page.CallBackKeyPress(e);
-            if (e.Cancel) return;
-            if (CanGoBack)
-            {
-                GoBack();
-            }
-            else
-            {
-                if (page != null) page.CallNavigatedFrom(new NavigationEventArgs(null, new Uri("app://external/", UriKind.Absolute)) { NavigationMode = NavigationMode.Back });
-                Closed = true;
-            }
         }
     }
 }
@@ -306,7 +192,7 @@ namespace Microsoft.Phone.Controls
         private SupportedPageOrientation supported = SupportedPageOrientation.Portrait;
 
         internal NavigationService Service;
-        internal PhoneApplicationFrameBase Frame;
+        internal PhoneApplicationFrame Frame;
         internal IDictionary<string, string> Query = new Dictionary<string, string>();
 
         public IApplicationBar ApplicationBar { get; set; }
@@ -329,12 +215,9 @@ namespace Microsoft.Phone.Controls
             set
             {
                 supported = value;
-                PhoneApplicationFrame frame = Frame as PhoneApplicationFrame;
-                if (frame != null) frame.UpdateOrientation();
+                if (Frame != null) Frame.UpdateOrientation();
             }
         }
-
-        public IDictionary<string, object> State { get; } = new Dictionary<string, object>();
 
         protected virtual void OnNavigatedTo(NavigationEventArgs e) { }
         protected virtual void OnNavigatedFrom(NavigationEventArgs e) { }
@@ -353,17 +236,113 @@ namespace Microsoft.Phone.Controls
         }
     }
 
-    public class PhoneApplicationFrame : PhoneApplicationFrameBase
+    public class PhoneApplicationFrame : ContentControl
     {
+        internal readonly List<KeyValuePair<Uri, PhoneApplicationPage>> BackStack = new List<KeyValuePair<Uri, PhoneApplicationPage>>();
+        internal Uri CurrentSource;
+
         /// <summary>The frame the app created: the phone navigates it to the start page.</summary>
         internal static PhoneApplicationFrame Current;
 
         /// <summary>Host: which way the user holds the phone.</summary>
         internal bool DeviceLandscape;
 
+        /// <summary>Host: set when the app has gone back from its first page.</summary>
+        internal bool Closed;
+
         public PhoneApplicationFrame()
         {
             Current = this;
+        }
+
+        public bool CanGoBack
+        {
+            get { return BackStack.Count > 0; }
+        }
+
+        public bool Navigate(Uri source)
+        {
+            Dispatcher.BeginInvoke(() => Show(source, null, NavigationMode.New));
+            return true;
+        }
+
+        public void GoBack()
+        {
+            Dispatcher.BeginInvoke(() =>
+            {
+                if (BackStack.Count == 0) return;
+                KeyValuePair<Uri, PhoneApplicationPage> back = BackStack[BackStack.Count - 1];
+                BackStack.RemoveAt(BackStack.Count - 1);
+                Show(back.Key, back.Value, NavigationMode.Back);
+            });
+        }
+
+        internal PhoneApplicationPage Page
+        {
+            get { return Content as PhoneApplicationPage; }
+        }
+
+        private void Show(Uri source, PhoneApplicationPage page, NavigationMode mode)
+        {
+            PhoneApplicationPage old = Page;
+            if (page == null) page = Create(source);
+            if (old != null)
+            {
+                old.CallNavigatedFrom(new NavigationEventArgs(page, source) { NavigationMode = mode });
+                if (mode == NavigationMode.New) BackStack.Add(new KeyValuePair<Uri, PhoneApplicationPage>(CurrentSource, old));
+            }
+            CurrentSource = source;
+            page.Frame = this;
+            page.Query = Query(source);
+            Content = page;
+            UpdateOrientation();
+            page.CallNavigatedTo(new NavigationEventArgs(page, source) { NavigationMode = mode });
+        }
+
+        private static IDictionary<string, string> Query(Uri uri)
+        {
+            Dictionary<string, string> q = new Dictionary<string, string>();
+            string s = uri.OriginalString;
+            int mark = s.IndexOf('?');
+            if (mark < 0) return q;
+            foreach (string pair in s.Substring(mark + 1).Split('&'))
+            {
+                int eq = pair.IndexOf('=');
+                if (eq > 0) q[pair.Substring(0, eq)] = Uri.UnescapeDataString(pair.Substring(eq + 1));
+            }
+            return q;
+        }
+
+        /// <summary>Finds the page whose XAML has the URI's file name, in a folder named Pages.</summary>
+        private static PhoneApplicationPage Create(Uri uri)
+        {
+            string path = uri.OriginalString.Split('?')[0];
+            Assembly app = Application.Current.GetType().Assembly;
+            string resource = app.GetManifestResourceNames().FirstOrDefault(n => ("/" + n).EndsWith(path, StringComparison.OrdinalIgnoreCase));
+            if (resource == null) throw new InvalidOperationException("No XAML page at " + path);
+            using (Stream s = app.GetManifestResourceStream(resource))
+            {
+                string cls = XDocument.Load(s).Root.Attribute(XName.Get("Class", "http://schemas.microsoft.com/winfx/2006/xaml")).Value;
+                return (PhoneApplicationPage)Activator.CreateInstance(app.GetType(cls));
+            }
+        }
+
+        /// <summary>Host: the user pressed the back key.</summary>
+        internal void BackKey()
+        {
+            PhoneApplicationPage page = Page;
+            CancelEventArgs e = new CancelEventArgs();
+            if (page != null) page.CallBackKeyPress(e);
+            if (e.Cancel) return;
+            if (CanGoBack)
+            {
+                GoBack();
+            }
+            else
+            {
+                if (page != null) page.CallNavigatedFrom(new NavigationEventArgs(null, new Uri("app://external/", UriKind.Absolute)) { NavigationMode = NavigationMode.Back });
+                Closed = true;
+            }
         }
 
         internal void UpdateOrientation()
@@ -695,7 +674,6 @@ namespace Microsoft.Phone.Tasks
     public class MarketplaceDetailTask
     {
         public MarketplaceContentType ContentType { get; set; }
-        public string ContentIdentifier { get; set; }
 
         public void Show()
         {
@@ -730,7 +708,6 @@ namespace Microsoft.Phone.Tasks
     public class PhotoResult : TaskEventArgs
     {
         public Stream ChosenPhoto { get; internal set; }
-        public string OriginalFileName { get; internal set; }
     }
 
     /// <summary>Asks the user for a picture: the host's `choose FILE` answers with a file, `back` cancels.</summary>
@@ -749,7 +726,7 @@ namespace Microsoft.Phone.Tasks
         internal void Complete(string file)
         {
             Waiting = null;
-            PhotoResult r = file == null ? new PhotoResult { TaskResult = TaskResult.Cancel } : new PhotoResult { TaskResult = TaskResult.OK, ChosenPhoto = new MemoryStream(File.ReadAllBytes(file)), OriginalFileName = file };
+            PhotoResult r = file == null ? new PhotoResult { TaskResult = TaskResult.Cancel } : new PhotoResult { TaskResult = TaskResult.OK, ChosenPhoto = new MemoryStream(File.ReadAllBytes(file)) };
             if (Completed != null) Completed(this, r);
         }
     }

@@ -119,11 +119,7 @@ namespace Microsoft.Phone
         public static void Quit()
         {
             if (!Running) return;
-            dispatcher.BeginInvoke(() =>
-            {
-                Application.Current.RaiseExit();
-                closing = true;
-            });
+            dispatcher.BeginInvoke(() => closing = true);
             uiThread.Join(TimeSpan.FromSeconds(10));
             Save();
         }

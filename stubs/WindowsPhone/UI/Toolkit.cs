@@ -133,7 +133,6 @@ namespace Microsoft.Phone.Controls
     {
         public object Header { get; set; }
         public DataTemplate FullModeItemTemplate { get; set; }
-        public string FullModeHeader { get; set; }
 
         public new object SelectedItem
         {

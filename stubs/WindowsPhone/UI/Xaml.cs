@@ -271,8 +271,6 @@ namespace System.Windows.Xaml
                 string key = arg.Substring(0, eq).Trim(), val = arg.Substring(eq + 1).Trim();
                 if (key == "Path") b.Path = new PropertyPath(val);
                 else if (key == "Converter") b.Converter = (IValueConverter)Value(val, ctx);
-                else if (key == "ConverterParameter") b.ConverterParameter = Value(val, ctx);
-                else if (key == "Mode") b.Mode = (BindingMode)Enum.Parse(typeof(BindingMode), val);
             }
             return b;
         }
