@@ -29,11 +29,11 @@ namespace TXTReader.Tests
             return screen;
         }
 
-        /// <summary>Waits (on the phone's clock) until the screen shows the text.</summary>
-        protected string WaitFor(string text, int seconds = 30)
+        /// <summary>Lets the phone's clock run until the screen shows the text (at most 30 s of real time: the network is real).</summary>
+        protected string WaitFor(string text)
         {
             string screen = Do("screen");
-            for (int i = 0; i < seconds && !screen.Contains(text); i++) screen = Do("wait 1");
+            for (var watch = System.Diagnostics.Stopwatch.StartNew(); watch.Elapsed.TotalSeconds < 30 && !screen.Contains(text);) screen = Do("wait 1");
             Assert.Contains(text, screen);
             return screen;
         }

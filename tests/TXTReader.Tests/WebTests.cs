@@ -51,7 +51,7 @@ namespace TXTReader.Tests
         {
             OpenDownloads();
             Do("tap WebImage");
-            Open("books.example", "Free Books");
+            Open("books.example", "browser http://books.example/: Free Books");
             Assert.Contains("\"books.example\" was added to favorites", Do("appbar add to favorites", "tap SaveFavoriteButton"));
             Do("appbar favorites", "menu FavoriteListBox[0] edit", "type FavoriteNameTextBox Free books", "tap SaveFavoriteButton");
             Assert.Contains("[0] Free books | http://books.example/", Do("appbar favorites"));

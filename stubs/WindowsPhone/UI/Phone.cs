@@ -429,6 +429,8 @@ namespace Microsoft.Phone.Controls
     /// <summary>Loads pages over HTTP (through the phone's proxy) and shows their title and text; runs no script.</summary>
     public class WebBrowser : Control
     {
+        private int navigations;
+
         public bool IsScriptEnabled { get; set; }
 
         public Uri Source { get; private set; }
@@ -447,6 +449,7 @@ namespace Microsoft.Phone.Controls
             if (Navigating != null) Navigating(this, e);
             if (e.Cancel) return;
             Dispatcher dispatcher = Dispatcher;
+            int navigation = ++navigations;
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(uri);
             request.BeginGetResponse(r =>
             {
@@ -465,6 +468,8 @@ namespace Microsoft.Phone.Controls
                 }
                 dispatcher.BeginInvoke(() =>
                 {
+                    // a newer navigation has taken the browser's place
+                    if (navigation != navigations) return;
                     if (text == null)
                     {
                         PageText = "(cannot open the page)";

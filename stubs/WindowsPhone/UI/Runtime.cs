@@ -451,7 +451,7 @@ namespace Microsoft.Phone
         /// <summary>What the user sees of an element: its text and state, with its unnamed parts' texts.</summary>
         private static string Text(UIElement e, bool top, bool inItem)
         {
-            if (!Shown(e) || (!top && !inItem && (Named(e) || IsList(e) || e is ButtonBase || e is WebBrowser))) return "";
+            if (!Shown(e) || (!top && !inItem && (Named(e) || IsList(e) || e is ButtonBase || e is WebBrowser || e is Microsoft.Advertising.Mobile.UI.AdControl))) return "";
             List<string> parts = new List<string>();
             TextBox box = e as TextBox;
             if (e is TextBlock) parts.Add(string.Join("\n    ", ((TextBlock)e).ShownLines()));
@@ -500,7 +500,7 @@ namespace Microsoft.Phone
             else if (Named(e) || e is ButtonBase || e is WebBrowser || e is Microsoft.Advertising.Mobile.UI.AdControl)
             {
                 string t = Text(e, true, false);
-                if (t.Length == 0 && e is ButtonBase) t = "(button)";
+                if (t.Length == 0 && e is ButtonBase && Named(e)) t = "(button)";
                 if (t.Length == 0 && e is Image && e.HasMouseHandlers) t = "(image)";
                 if (t.Length > 0) s.Append(Named(e) ? fe.Name + ": " : e is ButtonBase ? "button: " : "").Append(t).Append('\n');
                 if (e is ListPicker) return;
