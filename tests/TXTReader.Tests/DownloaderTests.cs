@@ -45,6 +45,20 @@ namespace TXTReader.Tests
             return task;
         }
 
+        // A web page's download: the response the page got, handed to the downloader as the page does.
+        private static DownloadTask Website(string address, string title)
+        {
+            HttpWebRequest request = WebRequest.CreateHttp(address);
+            request.AllowReadStreamBuffering = true;
+            DownloadTask task = new DownloadTask();
+            task.DownloadTaskType = DownloadTaskTypeEnum.Website;
+            task.DownloadPath = address;
+            task.Title = title;
+            task.FileType = DownloadTaskFileTypeEnum.TXT;
+            task.WebResponse = (HttpWebResponse)request.GetResponse();
+            return task;
+        }
+
         private static string ReadBook(string name)
         {
             using (StreamReader reader = new StreamReader(FileHelper.NewIsolatedStorageFileStream(name, FileMode.Open)))
@@ -75,19 +89,27 @@ namespace TXTReader.Tests
         [Fact]
         public void WebsiteTextInGbkIsSavedAsUtf8()
         {
-            HttpWebRequest request = WebRequest.CreateHttp("http://books.example/peach-blossom-spring.txt");
-            request.AllowReadStreamBuffering = true;
-            DownloadTask task = new DownloadTask();
-            task.DownloadTaskType = DownloadTaskTypeEnum.Website;
-            task.DownloadPath = request.RequestUri.AbsoluteUri;
-            task.Title = "Peach Blossom Spring";
-            task.FileType = DownloadTaskFileTypeEnum.TXT;
-            task.WebResponse = (HttpWebResponse)request.GetResponse();
+            DownloadTask task = Website("http://books.example/peach-blossom-spring.txt", "Peach Blossom Spring");
 
             Assert.Equal(DownloadTaskStateEnum.Downloaded, Download(task).State);
             Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
             byte[] gbk = File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "data", "web", "books.example", "peach-blossom-spring.txt"));
             Assert.Equal(Encoding.GetEncoding(936).GetString(gbk), ReadBook("Peach Blossom Spring.txt"));
+        }
+
+        [Fact]
+        public void ReservedDropboxNamesAndUnknownCharsetsFailWithTheirMessage()
+        {
+            SettingHelper.SaveSetting(SettingHelper.SETTING_USER_TOKEN, "token");
+            DownloadTask dropbox = new DownloadTask();
+            dropbox.DownloadTaskType = DownloadTaskTypeEnum.Dropbox;
+            dropbox.DownloadPath = "/Notes (draft).txt";
+            dropbox.Title = "Notes (draft)";
+            Assert.Equal(string.Format(AppResources.Other_OtherDropboxError, " , = + ( )"), Download(dropbox).Message);
+
+            DownloadTask web = Website("http://books.example/unknown-charset.txt", "Unknown");
+            Assert.Equal(string.Format(AppResources.Other_EncodingNotSupported, "(x-unknown) "), Download(web).Message);
+            Assert.Empty(FileHelper.GetAllFileInfos());
         }
     }
 }

@@ -3,40 +3,30 @@ using Microsoft.Xna.Framework.Audio;
 
 namespace TXTReader.Translation
 {
-    public class BingTranslateResult
+    public class BingResult
     {
-        public BingTranslateResult()
+        public BingResult()
         {
             Status = WebExceptionStatus.UnknownError;
         }
 
+        public WebExceptionStatus Status { get; set; }
+        public string Message { get; set; }
+    }
+
+    public class BingTranslateResult : BingResult
+    {
         public string Translation { get; set; }
         public string Code { get; set; }
-        public WebExceptionStatus Status { get; set; }
-        public string Message { get; set; }
     }
 
-    public class BingDetectResult
+    public class BingDetectResult : BingResult
     {
-        public BingDetectResult()
-        {
-            Status = WebExceptionStatus.UnknownError;
-        }
-
         public string Code { get; set; }
-        public WebExceptionStatus Status { get; set; }
-        public string Message { get; set; }
     }
 
-    public class BingSpeakResult
+    public class BingSpeakResult : BingResult
     {
-        public BingSpeakResult()
-        {
-            Status = WebExceptionStatus.UnknownError;
-        }
-
         public SoundEffectInstance SpeakingAudio { get; set; }
-        public WebExceptionStatus Status { get; set; }
-        public string Message { get; set; }
     }
 }

@@ -38,14 +38,26 @@ namespace System.Windows.Media.Animation
             if (Completed != null) Completed(this, EventArgs.Empty);
         }
 
-        internal virtual TimeSpan Length
+        /// <summary>A key-frame animation's frames: when, and what value.</summary>
+        internal virtual IEnumerable<KeyValuePair<TimeSpan, object>> Frames
         {
-            get { return Duration.HasTimeSpan ? Duration.TimeSpan : TimeSpan.FromSeconds(1); }
+            get { return null; }
         }
 
-        internal virtual object StartValue(object current) { return current; }
+        internal virtual TimeSpan Length
+        {
+            get { return Duration.HasTimeSpan ? Duration.TimeSpan : Frames == null ? TimeSpan.FromSeconds(1) : Frames.Select(f => f.Key).DefaultIfEmpty().Max(); }
+        }
 
-        internal abstract object EndValue(object current);
+        internal virtual object StartValue(object current)
+        {
+            return Frames == null ? current : Frames.Where(f => f.Key == TimeSpan.Zero).Select(f => f.Value).DefaultIfEmpty(current).First();
+        }
+
+        internal virtual object EndValue(object current)
+        {
+            return Frames.OrderBy(f => f.Key).Select(f => f.Value).DefaultIfEmpty(current).Last();
+        }
     }
 
     public class DoubleAnimation : Timeline
@@ -79,20 +91,9 @@ namespace System.Windows.Media.Animation
     {
         public List<DoubleKeyFrame> KeyFrames { get; } = new List<DoubleKeyFrame>();
 
-        internal override TimeSpan Length
+        internal override IEnumerable<KeyValuePair<TimeSpan, object>> Frames
         {
-            get { return Duration.HasTimeSpan ? Duration.TimeSpan : KeyFrames.Select(k => k.KeyTime.TimeSpan).DefaultIfEmpty().Max(); }
-        }
-
-        internal override object StartValue(object current)
-        {
-            DoubleKeyFrame first = KeyFrames.FirstOrDefault(k => k.KeyTime.TimeSpan == TimeSpan.Zero);
-            return first == null ? current : first.Value;
-        }
-
-        internal override object EndValue(object current)
-        {
-            return KeyFrames.Count == 0 ? current : KeyFrames.OrderBy(k => k.KeyTime.TimeSpan).Last().Value;
+            get { return KeyFrames.Select(k => new KeyValuePair<TimeSpan, object>(k.KeyTime.TimeSpan, k.Value)); }
         }
     }
 
@@ -111,20 +112,9 @@ namespace System.Windows.Media.Animation
     {
         public List<ObjectKeyFrame> KeyFrames { get; } = new List<ObjectKeyFrame>();
 
-        internal override TimeSpan Length
+        internal override IEnumerable<KeyValuePair<TimeSpan, object>> Frames
         {
-            get { return Duration.HasTimeSpan ? Duration.TimeSpan : KeyFrames.Select(k => k.KeyTime.TimeSpan).DefaultIfEmpty().Max(); }
-        }
-
-        internal override object StartValue(object current)
-        {
-            ObjectKeyFrame first = KeyFrames.FirstOrDefault(k => k.KeyTime.TimeSpan == TimeSpan.Zero);
-            return first == null ? current : first.Value;
-        }
-
-        internal override object EndValue(object current)
-        {
-            return KeyFrames.Count == 0 ? current : KeyFrames.OrderBy(k => k.KeyTime.TimeSpan).Last().Value;
+            get { return KeyFrames.Select(k => new KeyValuePair<TimeSpan, object>(k.KeyTime.TimeSpan, k.Value)); }
         }
     }
 

@@ -25,28 +25,20 @@ namespace Microsoft.Phone.Controls
 
     public class DragStartedGestureEventArgs : GestureEventArgs
     {
-        public Orientation Direction { get; internal set; }
     }
 
     public class DragDeltaGestureEventArgs : GestureEventArgs
     {
         public double HorizontalChange { get; internal set; }
-        public double VerticalChange { get; internal set; }
-        public Orientation Direction { get; internal set; }
     }
 
     public class DragCompletedGestureEventArgs : GestureEventArgs
     {
-        public double HorizontalChange { get; internal set; }
-        public double VerticalChange { get; internal set; }
         public double HorizontalVelocity { get; internal set; }
-        public double VerticalVelocity { get; internal set; }
-        public Orientation Direction { get; internal set; }
     }
 
     public class FlickGestureEventArgs : GestureEventArgs
     {
-        public double HorizontalVelocity { get; internal set; }
         public double VerticalVelocity { get; internal set; }
         public Orientation Direction { get; internal set; }
     }
@@ -72,10 +64,10 @@ namespace Microsoft.Phone.Controls
         internal void RaiseSwipe(object sender, double dx, double dy)
         {
             Orientation dir = Math.Abs(dx) >= Math.Abs(dy) ? Orientation.Horizontal : Orientation.Vertical;
-            if (DragStarted != null) DragStarted(sender, new DragStartedGestureEventArgs { Direction = dir });
-            if (DragDelta != null) DragDelta(sender, new DragDeltaGestureEventArgs { HorizontalChange = dx, VerticalChange = dy, Direction = dir });
-            if (DragCompleted != null) DragCompleted(sender, new DragCompletedGestureEventArgs { HorizontalChange = dx, VerticalChange = dy, HorizontalVelocity = dx * 4, VerticalVelocity = dy * 4, Direction = dir });
-            if (Flick != null) Flick(sender, new FlickGestureEventArgs { HorizontalVelocity = dx * 4, VerticalVelocity = dy * 4, Direction = dir });
+            if (DragStarted != null) DragStarted(sender, new DragStartedGestureEventArgs());
+            if (DragDelta != null) DragDelta(sender, new DragDeltaGestureEventArgs { HorizontalChange = dx });
+            if (DragCompleted != null) DragCompleted(sender, new DragCompletedGestureEventArgs { HorizontalVelocity = dx * 4 });
+            if (Flick != null) Flick(sender, new FlickGestureEventArgs { VerticalVelocity = dy * 4, Direction = dir });
         }
     }
 
