@@ -16,6 +16,7 @@ namespace TXTReader.Tests
             Assert.Equal("utf-16be", FileHelper.DetectEncodingName(Encoding.BigEndianUnicode.GetPreamble().Concat(Encoding.BigEndianUnicode.GetBytes(Text)).ToArray()));
             Assert.Equal("ascii", FileHelper.DetectEncodingName(Encoding.ASCII.GetBytes("Plain text.")));
             Assert.Equal("gb2312", FileHelper.DetectEncodingName(Gbk(Text + Text + Text)));
+            Assert.Equal("gb2312", FileHelper.DetectEncodingName(Gbk("\u79cb\u5929\u5230\u4e86\uff0c\u679c\u56ed\u91cc\u7684\u82f9\u679c\u7ea2\u4e86\u3002\r\n").Skip(1).ToArray()));
             Assert.Null(FileHelper.DetectEncodingName(Encoding.UTF8.GetBytes(Text + Text + Text)));
         }
 

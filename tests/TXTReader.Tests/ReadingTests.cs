@@ -135,8 +135,8 @@ namespace TXTReader.Tests
             Assert.StartsWith(Page(screen), Book(5000));
 
             screen = Do("tap CenterButton", "slide PercentageSlider 50");
-            Assert.Contains("LocationTextBlock: location 2951", screen);
-            Assert.StartsWith(Page(screen), Book(2951));
+            Assert.Contains("LocationTextBlock: location 2952", screen);
+            Assert.StartsWith(Page(screen), Book(2952));
             Assert.StartsWith(Page(Do("appbar back")), Book(5000));
             Assert.Equal(second, Page(Do("appbar back")));
             screen = Do("appbar back");

@@ -78,6 +78,8 @@ namespace TXTReader.Tests
 
             reader.SetOffsetByPecentage(50);
             Assert.InRange(reader.GetPercentage(), 50, 50.1);
+            reader.SetOffset(5);
+            Assert.Equal(5, reader.GetOffsetByPercentage(reader.GetPercentage()));
 
             int cafe = Encoding.UTF8.GetByteCount(text.Substring(0, text.IndexOf('\u00e9')));
             reader.SetOffset(cafe + 1);

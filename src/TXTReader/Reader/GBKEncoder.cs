@@ -22,7 +22,12 @@ namespace TXTReader.Reader
             {
                 return false;
             }
-            int i = 0;
+            return IsGBKText(sample, 0) || IsGBKText(sample, 1);
+        }
+
+        private static bool IsGBKText(byte[] sample, int start)
+        {
+            int i = start;
             while (i < sample.Length)
             {
                 if (sample[i] < 0x80)
@@ -34,7 +39,7 @@ namespace TXTReader.Reader
                 {
                     i += 2;
                 }
-                else if (i == 0 || i == sample.Length - 1)
+                else if (i == sample.Length - 1)
                 {
                     i++;
                 }

@@ -129,7 +129,7 @@ namespace TXTReader.Reader
 
         public long GetOffsetByPercentage(double percentage)
         {
-            return Math.Max(0, Math.Min((long)(bookLength * percentage / 100), bookLength - 1));
+            return Math.Max(0, Math.Min((long)Math.Round(bookLength * percentage / 100), bookLength - 1));
         }
 
         public void SetOffsetByPecentage(double percentage)

@@ -61,6 +61,7 @@ namespace Microsoft.Phone
         internal string Message;
         internal List<string> Choices;
         internal Action<int> Chosen;
+        internal bool ClosesOnBack;
 
         public override string ToString()
         {

@@ -177,7 +177,7 @@ namespace Tomers.Phone.Controls
 
 namespace Phone.Controls
 {
-    /// <summary>A full-screen list to pick one item from; the host's `pick N` chooses.</summary>
+    /// <summary>A full-screen list to pick one item from; the host's `pick N` chooses, `back` closes it unchosen.</summary>
     public class PickerBoxDialog
     {
         public IEnumerable ItemSource { get; set; }
@@ -194,6 +194,7 @@ namespace Phone.Controls
                 SelectedIndex = i;
                 if (Closed != null) Closed(this, EventArgs.Empty);
             });
+            Dialogs.Open.Last().ClosesOnBack = true;
         }
     }
 }
