@@ -75,9 +75,9 @@ namespace Microsoft.Phone
     {
         public static readonly List<Dialog> Open = new List<Dialog>();
 
-        public static void Show(string title, string message, List<string> choices, Action<int> chosen)
+        public static void Show(string title, string message, List<string> choices, Action<int> chosen, bool closesOnBack = false)
         {
-            Open.Add(new Dialog { Title = title, Message = message, Choices = choices, Chosen = chosen });
+            Open.Add(new Dialog { Title = title, Message = message, Choices = choices, Chosen = chosen, ClosesOnBack = closesOnBack });
         }
 
         /// <summary>Shows a dialog and runs the UI loop until the user chooses (a message box blocks its caller).</summary>
@@ -95,6 +95,14 @@ namespace Microsoft.Phone
             if (choice < 0 || choice >= d.Choices.Count) throw new ArgumentException("no choice " + choice);
             Open.Remove(d);
             d.Chosen(choice);
+        }
+
+        /// <summary>The back key: a picker closes without a choice, any other dialog takes its last choice.</summary>
+        public static void Back()
+        {
+            Dialog d = Open[Open.Count - 1];
+            if (d.ClosesOnBack) Open.Remove(d);
+            else Answer(d.Choices.Count - 1);
         }
     }
 }

@@ -164,8 +164,7 @@ namespace Microsoft.Phone
                     Dialogs.Answer(int.Parse(arg));
                     return;
                 case "back":
-                    if (Dialogs.Open.Count > 0 && Dialogs.Open.Last().ClosesOnBack) Dialogs.Open.RemoveAt(Dialogs.Open.Count - 1);
-                    else if (Dialogs.Open.Count > 0) Dialogs.Answer(Dialogs.Open.Last().Choices.Count - 1);
+                    if (Dialogs.Open.Count > 0) Dialogs.Back();
                     else if (PhotoChooserTask.Waiting != null) PhotoChooserTask.Waiting.Complete(null);
                     else PhoneApplicationFrame.Current.BackKey();
                     return;

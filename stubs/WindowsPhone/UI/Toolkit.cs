@@ -193,8 +193,7 @@ namespace Phone.Controls
             {
                 SelectedIndex = i;
                 if (Closed != null) Closed(this, EventArgs.Empty);
-            });
-            Dialogs.Open.Last().ClosesOnBack = true;
+            }, true);
         }
     }
 }
