@@ -60,6 +60,8 @@ namespace TXTReader.Controls
                         adIdx++;
                     });
                     dt.Start();
+                    Loaded += (sender, args) => dt.Start();
+                    Unloaded += (sender, args) => dt.Stop();
                 }
             }
             else

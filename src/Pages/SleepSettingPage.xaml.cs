@@ -36,6 +36,7 @@ namespace TXTReader.Pages
             {
                 int idxWhiteNoise = (int)SettingHelper.GetSetting(SettingHelper.SETTING_SELECTED_WHITE_NOISE_INDEX);
                 this.WhiteNoicePickerBox.DataContext = whitenoises[idxWhiteNoise];
+                selectedIndexWhiteNoise = idxWhiteNoise;
             }
 
             if (SettingHelper.GetSetting(SettingHelper.SETTING_SELECTED_TIMER_INDEX) == null)
@@ -46,6 +47,7 @@ namespace TXTReader.Pages
             {
                 int idxTimer = (int)SettingHelper.GetSetting(SettingHelper.SETTING_SELECTED_TIMER_INDEX);
                 this.TimerPickerBox.DataContext = timers[idxTimer];
+                selectedIndexTimer = idxTimer;
             }
 
             InitPickerBoxDialog();

@@ -32,6 +32,7 @@ namespace TXTReader.Reader
             CheckAndCreateSysFolders();
 
             string[] files = isolatedStorage.GetFileNames(ROOT_FOLDER_PATH + "*");
+            isolatedStorage.Dispose();
             Array.Sort(files); 
             if (files != null)
             {
@@ -63,6 +64,7 @@ namespace TXTReader.Reader
             CheckAndCreateSysFolders();
 
             string[] files = isolatedStorage.GetFileNames(ROOT_FOLDER_PATH + "*");
+            isolatedStorage.Dispose();
             if (files != null && files.Length > 0)
             {
                 return true;
@@ -369,20 +371,26 @@ namespace TXTReader.Reader
 
         public static bool FileExists(string rootFileName)
         {
-            IsolatedStorageFile isolatedStorage = IsolatedStorageFile.GetUserStoreForApplication();
-            return isolatedStorage.FileExists(ROOT_FOLDER_PATH + rootFileName);
+            using (IsolatedStorageFile isolatedStorage = IsolatedStorageFile.GetUserStoreForApplication())
+            {
+                return isolatedStorage.FileExists(ROOT_FOLDER_PATH + rootFileName);
+            }
         }
 
         public static bool FileExistsReal(string realFileName)
         {
-            IsolatedStorageFile isolatedStorage = IsolatedStorageFile.GetUserStoreForApplication();
-            return isolatedStorage.FileExists(realFileName);
+            using (IsolatedStorageFile isolatedStorage = IsolatedStorageFile.GetUserStoreForApplication())
+            {
+                return isolatedStorage.FileExists(realFileName);
+            }
         }
 
         public static bool TempFolderExists(string tempFolderName)
         {
-            IsolatedStorageFile isolatedStorage = IsolatedStorageFile.GetUserStoreForApplication();
-            return isolatedStorage.DirectoryExists(TEMP_FOLDER_PATH + tempFolderName);
+            using (IsolatedStorageFile isolatedStorage = IsolatedStorageFile.GetUserStoreForApplication())
+            {
+                return isolatedStorage.DirectoryExists(TEMP_FOLDER_PATH + tempFolderName);
+            }
         }
 
         public static IsolatedStorageFile GetUserStoreForApplication()
@@ -643,9 +651,9 @@ namespace TXTReader.Reader
                 }
 
             }
-            catch (IsolatedStorageException e)
+            catch (IsolatedStorageException)
             {
-                e.ToString();
+                throw;
             }
             finally
             {
@@ -907,7 +915,7 @@ namespace TXTReader.Reader
             {
                 if (FileExistsReal(TEMP_FOLDER_PATH + inRootArchiveFilePath))
                 {
-                    DeleteFileReal(outFolderPath);
+                    DeleteFolder(outFolderPath);
                     IsolatedFastZip fastZip = new IsolatedFastZip();
                     fastZip.ExtractZip(TEMP_FOLDER_PATH + inRootArchiveFilePath, outFolderPath, null);
                 }

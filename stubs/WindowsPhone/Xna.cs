@@ -26,7 +26,7 @@ namespace Microsoft.Xna.Framework.Audio
         Stopped
     }
 
-    public sealed class SoundEffect
+    public sealed class SoundEffect : IDisposable
     {
         private SoundEffect(string name, TimeSpan duration)
         {
@@ -75,6 +75,11 @@ namespace Microsoft.Xna.Framework.Audio
         public SoundEffectInstance CreateInstance()
         {
             return new SoundEffectInstance(this);
+        }
+
+        // the samples are not kept, so there is nothing to release
+        public void Dispose()
+        {
         }
     }
 

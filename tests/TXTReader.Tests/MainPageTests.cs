@@ -54,7 +54,7 @@ namespace TXTReader.Tests
             Assert.Contains("Recent1Title: Our Sample", Do("swipe right Panorama"));
 
             Assert.Contains("tile pinned: Zulu", Do("swipe left Panorama", "menu FileListBox[1] pin to start"));
-            Assert.Contains("1 Zulu /Pages/MainPage.xaml?shortcut=ROOT\\Zulu.txt", Do("tiles"));
+            Assert.Contains("1 Zulu /Pages/MainPage.xaml?shortcut=ROOT%5CZulu.txt", Do("tiles"));
             Assert.Contains("Zulu text.", Do("launch 1"));
             Assert.Contains("Recent1Title: Zulu", Do("back"));
             Assert.Contains("tile unpinned: Zulu", Do("swipe left Panorama", "menu FileListBox[1] pin to start"));

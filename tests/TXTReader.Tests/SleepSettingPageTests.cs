@@ -23,6 +23,8 @@ namespace TXTReader.Tests
             screen = Do("launch", "swipe right Panorama", "tap sleep");
             Assert.Contains("WhiteNoicePickerBox: beach", screen);
             Assert.Contains("TimerPickerBox: 15 minutes", screen);
+            Assert.Contains("[1] * beach", Do("tap WhiteNoicePickerBox"));
+            Assert.Contains("[1] * 15 minutes", Do("back", "tap TimerPickerBox"));
         }
     }
 }

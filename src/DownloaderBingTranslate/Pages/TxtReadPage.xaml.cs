@@ -274,6 +274,7 @@ namespace TXTReader.Pages
 
                     this.TargetLanguageListPicker.ItemsSource = BingTranslator.GetAllTranslationLanguages();
                     this.TargetLanguageListPicker.SelectedItem = BingTranslator.GetTranslationLanguageByCode(SettingHelper.GetTransTargetLanguageCode());
+                    this.TargetLanguageListPicker.SelectionChanged -= TargetLanguageListPicker_SelectionChanged;
                     this.TargetLanguageListPicker.SelectionChanged += TargetLanguageListPicker_SelectionChanged;
                 }
                 else
@@ -829,7 +830,7 @@ namespace TXTReader.Pages
                 List<BookMark> bookmarks = new List<BookMark>(reader.BookInfo.BookMarks);
                 bookmarks.Sort(delegate(BookMark x, BookMark y)
                 {
-                    return (int)(x.Percentage - y.Percentage);
+                    return x.Percentage.CompareTo(y.Percentage);
                 });
                 this.BookmarkListBox.DataContext = bookmarks;
             }
@@ -1681,6 +1682,10 @@ namespace TXTReader.Pages
 
                 SourceTextBox.Text = selectText;
                 TargetTextBlock.Text = "";
+                if (speakingAudio != null)
+                {
+                    speakingAudio.Dispose();
+                }
                 speakingAudio = null;
 
                 // Only translate when the current selection changes significantly

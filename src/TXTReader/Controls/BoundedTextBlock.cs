@@ -26,7 +26,7 @@ namespace TXTReader.Controls
             DependencyProperty.Register("Text", 
             typeof(String), 
             typeof(BoundedTextBlock), 
-            new PropertyMetadata(null, OnTextChanged));
+            new PropertyMetadata(String.Empty, OnTextChanged));
 
         public String Text
         {

@@ -86,6 +86,12 @@ namespace TXTReader.Controls
 
         private void UpdatePageNum()
         {
+            if (ImageUriList == null)
+            {
+                PageNumTextBlock.Text = "";
+                return;
+            }
+
             int count = ImageUriList.Count;
             int index = 0;
 

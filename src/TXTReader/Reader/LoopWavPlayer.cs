@@ -13,6 +13,7 @@ namespace TXTReader.Reader
     {
         private static readonly LoopWavPlayer instance = new LoopWavPlayer();
 
+        private SoundEffect soundEffect;
         private SoundEffectInstance soundInstance;
         private DispatcherTimer stopTimer;
 
@@ -36,7 +37,8 @@ namespace TXTReader.Reader
             Stop();
             using (Stream stream = TitleContainer.OpenStream(wavPath))
             {
-                soundInstance = SoundEffect.FromStream(stream).CreateInstance();
+                soundEffect = SoundEffect.FromStream(stream);
+                soundInstance = soundEffect.CreateInstance();
             }
             soundInstance.IsLooped = true;
             soundInstance.Play();
@@ -62,6 +64,8 @@ namespace TXTReader.Reader
                 soundInstance.Stop();
                 soundInstance.Dispose();
                 soundInstance = null;
+                soundEffect.Dispose();
+                soundEffect = null;
             }
         }
     }

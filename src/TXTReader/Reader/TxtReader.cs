@@ -47,6 +47,14 @@ namespace TXTReader.Reader
             }
             catch (Exception)
             {
+                if (fileStream != null)
+                {
+                    fileStream.Dispose();
+                }
+                if (isolatedStorage != null)
+                {
+                    isolatedStorage.Dispose();
+                }
                 throw new TxtReaderException(AppResources.Other_FailedToOpenFile);
             }
         }

@@ -79,7 +79,7 @@ namespace TXTReader.Reader
 
         public static bool IsValidEmail(string email)
         {
-            return email != null && Regex.IsMatch(email, MatchEmailPattern);
+            return email != null && Regex.IsMatch(email, "^" + MatchEmailPattern + "$", RegexOptions.IgnoreCase);
         }
 
         public static bool IsValidPercentage(string percent)

@@ -459,11 +459,11 @@ namespace TXTReader.Pages
         {
             if (isShortcut)
             {
-                return string.Format("/Pages/MainPage.xaml?shortcut={0}", path);
+                return string.Format("/Pages/MainPage.xaml?shortcut={0}", Uri.EscapeDataString(path));
             }
             else
             {
-                return string.Format("/Pages/TxtReadPage.xaml?path={0}",path);
+                return string.Format("/Pages/TxtReadPage.xaml?path={0}",Uri.EscapeDataString(path));
             }
         }
 
@@ -538,7 +538,7 @@ namespace TXTReader.Pages
                             {
                                 byte[] buffer = new byte[source.Length];
                                 source.Read(buffer, 0, buffer.Length);
-                                using (var tileImage = isoStore.OpenFile(tileImageUri, System.IO.FileMode.OpenOrCreate))
+                                using (var tileImage = isoStore.OpenFile(tileImageUri, System.IO.FileMode.Create))
                                 {
                                     tileImage.Write(buffer, 0, buffer.Length);
                                 }
