@@ -240,6 +240,9 @@ namespace TXTReader.Tests
             Assert.Contains("ad 10001", Do("wait 30"));
             Assert.Contains("ad 10002", Do("wait 30"));
             Assert.Contains("ad 10001", Do("wait 30"));
+            // no banner changes while the page is left
+            Do("tap CenterButton", "appbar read to sleep", "wait 30");
+            Assert.Contains("ad 10002", Do("back", "wait 30"));
             Assert.Equal(downloaded, Saved(() => SettingHelper.GetSetting(SettingHelper.SETTING_LAST_APP_CONFIG_DOWNLOAD_DATETIME)));
         }
     }
