@@ -74,7 +74,8 @@ namespace DropNet
         private static RestClient CreateClient(string baseUrl)
         {
             RestClientOptions options = new RestClientOptions(baseUrl);
-            options.CalculateResponseStatus = response => response.IsSuccessStatusCode ? ResponseStatus.Completed : ResponseStatus.Error;
+            // as in the RestSharp DropNet used: any answer from the server completes the request, an error status too
+            options.CalculateResponseStatus = response => ResponseStatus.Completed;
             return new RestClient(options);
         }
 
