@@ -227,6 +227,7 @@ namespace TXTReader.Atom
                                 byte[] imgBinary = Convert.FromBase64String(encodedImage);
                                 MemoryStream memStream = new MemoryStream(imgBinary);
                                 memStream.Write(imgBinary, 0, imgBinary.Length);
+                                memStream.Position = 0;
                                 var image = new BitmapImage();
                                 image.SetSource(memStream);
                                 memStream.Close();
@@ -354,7 +355,7 @@ namespace TXTReader.Atom
                 {
                     foreach (var link in entry.Links)
                     {
-                        if (link != null && link.Type.ToLower().Equals("image/png") &&
+                        if (link != null && !String.IsNullOrEmpty(link.Type) && link.Type.ToLower().Equals("image/png") &&
                             link.Href.Equals(gutenbergAudioBookImage))
                         {
                             return true;

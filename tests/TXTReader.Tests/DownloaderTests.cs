@@ -1,4 +1,5 @@
 using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Windows.Threading;
 using Sites;
@@ -110,6 +111,64 @@ namespace TXTReader.Tests
             DownloadTask web = Website("http://books.example/unknown-charset.txt", "Unknown");
             Assert.Equal(string.Format(AppResources.Other_EncodingNotSupported, "(x-unknown) "), Download(web).Message);
             Assert.Empty(FileHelper.GetAllFileInfos());
+        }
+
+        [Fact]
+        public void ADropboxFileTheServerRefusesFailsAndSavesNothing()
+        {
+            // no account signed in: the server answers 401 with a JSON error
+            DownloadTask dropbox = new DownloadTask();
+            dropbox.DownloadTaskType = DownloadTaskTypeEnum.Dropbox;
+            dropbox.DownloadPath = "/The Gift of the Magi.txt";
+            dropbox.Title = "The Gift of the Magi";
+            Assert.Equal(DownloadTaskStateEnum.Failed, Download(dropbox).State);
+            Assert.Empty(FileHelper.GetAllFileInfos());
+        }
+
+        [Fact]
+        public void AnUnsupportedTaskIsDroppedAndTheNextOneStillDownloads()
+        {
+            DownloadTask unsupported = new DownloadTask();
+            unsupported.DownloadTaskType = (DownloadTaskTypeEnum)4;
+            Downloader.Singleton.AppendTask(unsupported);
+            Assert.Equal(DownloadTaskStateEnum.Downloaded, Download(Gutenberg(1342, "Pride and Prejudice")).State);
+        }
+
+        [Fact]
+        public void ClearingTheListWhileABookDownloadsKeepsTheNextBookWaitingForIt()
+        {
+            // the first book's request hangs on a slow connection until the list has been cleared and a second book queued
+            TcpListener slow = new TcpListener(IPAddress.Loopback, 0);
+            slow.Start();
+            WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + ((IPEndPoint)slow.LocalEndpoint).Port + "/");
+            DownloadTask first = Gutenberg(1342, "First");
+            Downloader.Singleton.AppendTask(first);
+            while (!slow.Pending())
+            {
+                Dispatcher.Current.Wait(TimeSpan.FromMilliseconds(100));
+            }
+            TcpClient connection = slow.AcceptTcpClient();
+            WebRequest.DefaultWebProxy = new WebProxy(sites.ProxyUri);
+            Downloader.Singleton.ClearTasks();
+            DownloadTask second = Gutenberg(1661, "Second");
+            Downloader.Singleton.AppendTask(second);
+            Dispatcher.Current.Wait(TimeSpan.FromSeconds(3));
+            connection.Close();
+            slow.Stop();
+
+            Assert.Equal(DownloadTaskStateEnum.Downloaded, Download(second).State);
+            Assert.Equal(DownloadTaskStateEnum.Failed, first.State);
+            Assert.Equal(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "data", "gutenberg", "Fiction", "1661.txt")), ReadBook("Second.txt"));
+        }
+
+        [Fact]
+        public void TheAppsWebClientAnswersWhenTheServerAnswersWithAnError()
+        {
+            ManualResetEvent answered = new ManualResetEvent(false);
+            byte[] content = new byte[1];
+            new TXTReader.Reader.WebClient((bytes, url) => { content = bytes; answered.Set(); }).Get("http://books.example/missing.txt");
+            Assert.True(answered.WaitOne(TimeSpan.FromSeconds(10)));
+            Assert.Null(content);
         }
     }
 }

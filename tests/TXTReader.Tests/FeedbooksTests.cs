@@ -1,3 +1,5 @@
+using System.Windows.Media.Imaging;
+using TXTReader.Atom;
 using Xunit;
 
 namespace TXTReader.Tests
@@ -20,6 +22,14 @@ namespace TXTReader.Tests
             Assert.Contains("The Eve of the War", text);
             Assert.Contains("Then came the night of the first falling star.", text);
             Assert.Contains("Label>The Falling Star<", File.ReadAllText(Path.Combine(Storage, "__ApplicationSettings")));
+
+            // an entry with an embedded image shows that image
+            const string png = "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNk+M9QDwADhgGAWjR9awAAAABJRU5ErkJggg==";
+            Entry entry = new Entry { ID = "http://www.feedbooks.com/shelf/fiction.atom", Links = new[] { new Link { Type = "image/png", Href = "data:image/png;base64," + png } } };
+            BitmapImage image = FeedbooksReader.getImageFromEntry(entry);
+            MemoryStream shown = new MemoryStream();
+            new WriteableBitmap(image).SaveJpeg(shown, 1, 1, 0, 100);
+            Assert.Equal(Convert.FromBase64String(png), shown.ToArray());
         }
     }
 }

@@ -1,3 +1,5 @@
+using System.Windows.Media.Imaging;
+using TXTReader.Atom;
 using Xunit;
 
 namespace TXTReader.Tests
@@ -19,6 +21,14 @@ namespace TXTReader.Tests
             byte[] text = File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "data", "gutenberg", "Children", "16.txt"));
             Assert.Equal(new byte[] { 0xEF, 0xBB, 0xBF }, text.Take(3));
             Assert.Equal(text.Skip(3), File.ReadAllBytes(Path.Combine(Storage, "ROOT", "Peter Pan.txt")));
+
+            // an entry with an embedded image shows that image
+            const string png = "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNk+M9QDwADhgGAWjR9awAAAABJRU5ErkJggg==";
+            Entry entry = new Entry { ID = "http://m.gutenberg.org/ebooks/author/37", Links = new[] { new Link { Type = "image/png", Href = "data:image/png;base64," + png } } };
+            BitmapImage image = GutenbergReader.getImageFromEntry(entry);
+            MemoryStream shown = new MemoryStream();
+            new WriteableBitmap(image).SaveJpeg(shown, 1, 1, 0, 100);
+            Assert.Equal(Convert.FromBase64String(png), shown.ToArray());
         }
     }
 }

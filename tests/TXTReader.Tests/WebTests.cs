@@ -33,6 +33,8 @@ namespace TXTReader.Tests
             Assert.Contains("\"The Tell-Tale Heart\" was added to downloads", Do("tap SaveFileButton"));
             Open("http://books.example/download?book=7", "FileNameTextBox: [The Open Window]");
             Do("tap SaveFileButton");
+            Open("http://books.example/download?book=8", "FileNameTextBox: [The Open Window]");
+            Do("back");
             Open("http://books.example/peach-blossom-spring.txt", "FileNameTextBox: [peach-blossom-spring]");
             Do("tap SaveFileButton");
             Open("http://books.example/A%20Christmas%20Carol.epub", "FileNameTextBox: [A Christmas Carol]");

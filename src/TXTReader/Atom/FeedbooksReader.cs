@@ -281,6 +281,7 @@ namespace TXTReader.Atom
                                 byte[] bytes = Convert.FromBase64String(data);
                                 MemoryStream ms = new MemoryStream(bytes);
                                 ms.Write(bytes, 0, bytes.Length);
+                                ms.Position = 0;
 
                                 BitmapImage bitmapImage = new BitmapImage();
                                 bitmapImage.SetSource(ms);

@@ -29,7 +29,7 @@ namespace TXTReader.Pages
         private ApplicationBarMenuItem SaveAsHomePageMenuItem;
         private ApplicationBarMenuItem RecommendWebsiteMenuItem;
 
-        private string previousNavigatingAbsolutePath;
+        private string previousNavigatingAbsoluteUri;
         private WebsitesInfo websites;
         private WebsiteInfo currentFavorite;
         private bool isContextMenuLoaded = false;
@@ -131,11 +131,11 @@ namespace TXTReader.Pages
                 return;
             }
 
-            if (e.Uri.AbsolutePath.Equals(previousNavigatingAbsolutePath))
+            if (e.Uri.AbsoluteUri.Equals(previousNavigatingAbsoluteUri))
             {
                 return;
             }
-            previousNavigatingAbsolutePath = e.Uri.AbsolutePath;
+            previousNavigatingAbsoluteUri = e.Uri.AbsoluteUri;
 
             try
             {
@@ -160,8 +160,8 @@ namespace TXTReader.Pages
                                     downloadTask.DownloadTaskType = DownloadTaskTypeEnum.Website;
                                     downloadTask.DownloadPath = e.Uri.AbsoluteUri;
                                     downloadTask.Title = System.Net.HttpUtility.UrlDecode(e.Uri.AbsolutePath);
-                                    downloadTask.Title = FileHelper.FilterInvalidCharFromFileName(downloadTask.Title);
                                     downloadTask.Title = Path.GetFileNameWithoutExtension(downloadTask.Title);
+                                    downloadTask.Title = FileHelper.FilterInvalidCharFromFileName(downloadTask.Title);
                                     downloadTask.WebResponse = httpResponse;
 
                                     if (httpResponse.ContentType.Contains("text/plain") || httpResponse.ContentType.Contains("text/download"))

@@ -73,12 +73,9 @@ namespace TXTReader.Reader
                     }
                 }
             }
-            catch (WebException e)
+            catch (WebException)
             {
-                if (e.Status == WebExceptionStatus.RequestCanceled)
-                {
-                    responseBinaryHandler(null, httpWebRequest.RequestUri.AbsoluteUri);
-                }
+                responseBinaryHandler(null, httpWebRequest.RequestUri.AbsoluteUri);
             }
         }
         #endregion

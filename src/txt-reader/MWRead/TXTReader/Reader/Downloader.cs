@@ -89,7 +89,11 @@ namespace TXTReader.Reader
                     if (tasks != null && tasks.Count > 0)
                     {
                         tasks.Clear();
-                        state = DownloaderStateEnum.Idle;
+                        //a download in progress sets Idle itself when it ends
+                        if (state != DownloaderStateEnum.Downloading)
+                        {
+                            state = DownloaderStateEnum.Idle;
+                        }
                     }
                 }
             }
@@ -228,6 +232,7 @@ namespace TXTReader.Reader
                         {
                             RemoveTask(task); 
                         });
+                        state = DownloaderStateEnum.Idle;
                         return;
                     }
                 }
@@ -311,7 +316,8 @@ namespace TXTReader.Reader
             int res = 1;
 
             if (response != null
-                && response.ResponseStatus != ResponseStatus.Error)
+                && response.ResponseStatus != ResponseStatus.Error
+                && response.StatusCode == HttpStatusCode.OK)
             {
                 string fileName = System.IO.Path.GetFileName(currentTask.DownloadPath);
                 if (fileName.Contains(",") | fileName.Contains("=") | fileName.Contains("+")
