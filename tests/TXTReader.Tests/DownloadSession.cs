@@ -1,3 +1,6 @@
+using System.Windows.Media.Imaging;
+using TXTReader.Atom;
+
 namespace TXTReader.Tests
 {
     /// <summary>A newly installed app, started again past its first-launch help, on the main page's download item.</summary>
@@ -15,6 +18,17 @@ namespace TXTReader.Tests
         {
             Do(commands);
             return WaitFor(text);
+        }
+
+        protected const string EmbeddedPng = "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNk+M9QDwADhgGAWjR9awAAAABJRU5ErkJggg==";
+
+        /// <summary>The bytes a catalog reader's image shows for an entry whose link embeds EmbeddedPng.</summary>
+        protected static byte[] ShownImage(Func<Entry, BitmapImage> getImageFromEntry, string entryId)
+        {
+            Entry entry = new Entry { ID = entryId, Links = new[] { new Link { Type = "image/png", Href = "data:image/png;base64," + EmbeddedPng } } };
+            MemoryStream shown = new MemoryStream();
+            new WriteableBitmap(getImageFromEntry(entry)).SaveJpeg(shown, 1, 1, 0, 100);
+            return shown.ToArray();
         }
     }
 }

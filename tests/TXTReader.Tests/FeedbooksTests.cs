@@ -1,4 +1,3 @@
-using System.Windows.Media.Imaging;
 using TXTReader.Atom;
 using Xunit;
 
@@ -24,12 +23,7 @@ namespace TXTReader.Tests
             Assert.Contains("Label>The Falling Star<", File.ReadAllText(Path.Combine(Storage, "__ApplicationSettings")));
 
             // an entry with an embedded image shows that image
-            const string png = "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNk+M9QDwADhgGAWjR9awAAAABJRU5ErkJggg==";
-            Entry entry = new Entry { ID = "http://www.feedbooks.com/shelf/fiction.atom", Links = new[] { new Link { Type = "image/png", Href = "data:image/png;base64," + png } } };
-            BitmapImage image = FeedbooksReader.getImageFromEntry(entry);
-            MemoryStream shown = new MemoryStream();
-            new WriteableBitmap(image).SaveJpeg(shown, 1, 1, 0, 100);
-            Assert.Equal(Convert.FromBase64String(png), shown.ToArray());
+            Assert.Equal(Convert.FromBase64String(EmbeddedPng), ShownImage(FeedbooksReader.getImageFromEntry, "http://www.feedbooks.com/shelf/fiction.atom"));
         }
     }
 }

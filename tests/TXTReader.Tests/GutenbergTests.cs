@@ -1,4 +1,3 @@
-using System.Windows.Media.Imaging;
 using TXTReader.Atom;
 using Xunit;
 
@@ -23,12 +22,7 @@ namespace TXTReader.Tests
             Assert.Equal(text.Skip(3), File.ReadAllBytes(Path.Combine(Storage, "ROOT", "Peter Pan.txt")));
 
             // an entry with an embedded image shows that image
-            const string png = "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNk+M9QDwADhgGAWjR9awAAAABJRU5ErkJggg==";
-            Entry entry = new Entry { ID = "http://m.gutenberg.org/ebooks/author/37", Links = new[] { new Link { Type = "image/png", Href = "data:image/png;base64," + png } } };
-            BitmapImage image = GutenbergReader.getImageFromEntry(entry);
-            MemoryStream shown = new MemoryStream();
-            new WriteableBitmap(image).SaveJpeg(shown, 1, 1, 0, 100);
-            Assert.Equal(Convert.FromBase64String(png), shown.ToArray());
+            Assert.Equal(Convert.FromBase64String(EmbeddedPng), ShownImage(GutenbergReader.getImageFromEntry, "http://m.gutenberg.org/ebooks/author/37"));
         }
     }
 }
