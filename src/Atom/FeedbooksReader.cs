@@ -112,8 +112,8 @@ namespace TXTReader.Atom
                         HttpWebResponse resp = (HttpWebResponse)webRequest.EndGetResponse(r);
                         using (Stream resultStream = resp.GetResponseStream())
                         {
-                            XmlSerializer xsRss = new XmlSerializer(typeof(Feed), atomNamespace);
-                            Feed feed = (Feed)xsRss.Deserialize(resultStream);
+                            XmlSerializer serializer = new XmlSerializer(typeof(Feed), atomNamespace);
+                            Feed feed = (Feed)serializer.Deserialize(resultStream);
                             if (feed != null)
                             {
                                 #region add feed to cached feeds

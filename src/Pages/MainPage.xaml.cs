@@ -203,11 +203,11 @@ namespace TXTReader.Pages
                     string filename = AppResources.Main_PriceAndPrejudiceFileName;
                     Assembly main = this.GetType().Assembly;
                     ResourceManager localResourceManager = new ResourceManager("TXTReader.Resources.Resources", main);
-                    string sampeText = localResourceManager.GetString("SampleFile");
+                    string sampleText = localResourceManager.GetString("SampleFile");
 
-                    if (!FileHelper.FileExists(filename) && !String.IsNullOrEmpty(sampeText))
+                    if (!FileHelper.FileExists(filename) && !String.IsNullOrEmpty(sampleText))
                     {
-                        FileHelper.CreateFile(filename, sampeText);
+                        FileHelper.CreateFile(filename, sampleText);
                         TxtReader reader = new TxtReader(FileHelper.GetRealFilePath(filename));
                         reader.BookInfo.AutoFormat = AutoFormatState.ON;
 

@@ -662,11 +662,11 @@ namespace TXTReader.Reader
         //from gutenberg
         private void DownloadFromGutenberg(DownloadTask task)
         {
-            Atom.Entry downloadTask = new Atom.Entry();
-            downloadTask.ID = task.DownloadPath;
+            Atom.Entry entry = new Atom.Entry();
+            entry.ID = task.DownloadPath;
 
             Atom.GutenbergReader.ProcessFileBinary handler = new Atom.GutenbergReader.ProcessFileBinary(HandleDownloadResponseFromGutenberg);
-            Atom.GutenbergReader.DownloadTxtFile(downloadTask, handler);
+            Atom.GutenbergReader.DownloadTxtFile(entry, handler);
 
         }
 
