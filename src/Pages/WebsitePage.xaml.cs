@@ -787,7 +787,7 @@ namespace TXTReader.Pages
             if (filename.Length > FileHelper.MaxFileNameLength)
             {
                 FileNameAlertTextBox.Text = string.Format(AppResources.Websites_FileNameTooLong, FileHelper.MaxFileNameLength);
-                FileNameTextBox.Text = filename.Substring(0, 150);
+                FileNameTextBox.Text = filename.Substring(0, FileHelper.MaxFileNameLength);
                 return false;
             }
             return true;
