@@ -407,8 +407,7 @@ namespace TXTReader.Atom
             {
                 keywords = "";
             }
-            string path = string.Format(feedbooksSearchPathFormat, HttpUtility.UrlEncode(keywords));
-            return path;
+            return string.Format(feedbooksSearchPathFormat, HttpUtility.UrlEncode(keywords));
         }
 
         /// <summary>

@@ -124,7 +124,7 @@ namespace TXTReader.Atom
                                 {
                                     var reader = new StreamReader(responseData);
 
-                                    long numBytesToRead = (long)reader.BaseStream.Length;
+                                    long numBytesToRead = reader.BaseStream.Length;
 
                                     if (numBytesToRead > 0)
                                     {
@@ -310,9 +310,7 @@ namespace TXTReader.Atom
                 keywords = "";
             }
 
-            String searchPath = String.Format(gutenbergTitleSearchPathFormat, keywords);
-
-            return searchPath;
+            return String.Format(gutenbergTitleSearchPathFormat, keywords);
         }
 
         public static ObservableCollection<Entry> filterEntries(Entry[] entries)

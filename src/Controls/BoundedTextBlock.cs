@@ -172,9 +172,7 @@ namespace TXTReader.Controls
                     mid = (left + right) / 2;
                                       
                     RawText = this.Text.Substring(0, mid + 1);
-                    string formattedRawText = RawText;
-                    formattedRawText = TxtReaderUtilities.FormatTextWithTailingSpaces(formattedRawText, IsAutoFormatOn);
-                    this.textBlock.Text = formattedRawText;
+                    this.textBlock.Text = TxtReaderUtilities.FormatTextWithTailingSpaces(RawText, IsAutoFormatOn);
                     if (isWrapByWord ?
                         base.MeasureOverride(adjustedAvailableSize).Height > availableSize.Height :
                         base.MeasureOverride(adjustedAvailableSize).Width > availableSize.Width)
@@ -215,9 +213,7 @@ namespace TXTReader.Controls
                     mid = (left + right + 1 /* Need even length (upper middle) when left = right - 1 to avoid dead loop */) / 2;
                     
                     RawText = this.Text.Substring(mid, this.Text.Length - mid);
-                    string formattedRawText = RawText;
-                    formattedRawText = TxtReaderUtilities.FormatTextWithLeadingSpaces(formattedRawText, IsAutoFormatOn);
-                    this.textBlock.Text = formattedRawText;
+                    this.textBlock.Text = TxtReaderUtilities.FormatTextWithLeadingSpaces(RawText, IsAutoFormatOn);
                     if (isWrapByWord ?
                         base.MeasureOverride(adjustedAvailableSize).Height > availableSize.Height :
                         base.MeasureOverride(adjustedAvailableSize).Width > availableSize.Width)

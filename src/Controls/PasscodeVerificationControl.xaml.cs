@@ -26,7 +26,7 @@ namespace TXTReader.Controls
                 {
                     NotificationBox.Show(
                             AppResources.Passcode_PasscodeIncorrect, "",
-                            new NotificationBoxCommand(@AppResources.Passcode_OK, () =>
+                            new NotificationBoxCommand(AppResources.Passcode_OK, () =>
                             {
                             }));
                     return;
@@ -35,8 +35,8 @@ namespace TXTReader.Controls
                 {
                     PasswordBox.Password = "";
                     (Application.Current as App).IsAuthorized = true;
-                    base.IsEnabled = false;
-                    base.Visibility = Visibility.Collapsed;
+                    IsEnabled = false;
+                    Visibility = Visibility.Collapsed;
                     if (applicationBar != null)
                     {
                         applicationBar.IsVisible = true;
@@ -47,7 +47,7 @@ namespace TXTReader.Controls
 
         private void UserControl_IsEnabledChanged(object sender,  DependencyPropertyChangedEventArgs e)
         {
-            if (base.IsEnabled)
+            if (IsEnabled)
             {
                 PhoneApplicationPage page = TxtReaderUtilities.GetPageFromVisualTree(this);
                 if (page != null)

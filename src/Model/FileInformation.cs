@@ -43,9 +43,7 @@ namespace TXTReader.Model
 
                             SettingHelper.SaveSetting(BookInfo.Path, BookInfo);
 
-                            BitmapImage bitmapImage = FileHelper.ReadImage(BookInfo.CoverImageUri);
-
-                            return bitmapImage;
+                            return FileHelper.ReadImage(BookInfo.CoverImageUri);
                         }
                     }catch{}
 

@@ -203,7 +203,7 @@ namespace TXTReader.Pages
             try
             {
                 string af;
-                if (base.NavigationContext.QueryString.TryGetValue("af", out af))
+                if (NavigationContext.QueryString.TryGetValue("af", out af))
                 {
                     hideAutoFormatButton = true;
                     if (this.ApplicationBar.Buttons.Contains(AutoFormatButton))

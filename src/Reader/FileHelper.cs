@@ -416,8 +416,7 @@ namespace TXTReader.Reader
             }
             try
             {
-                string str = encoding.GetString(bytes, 0, bytes.Length);
-                return str;
+                return encoding.GetString(bytes, 0, bytes.Length);
             }
             catch (ArgumentException e)
             {
@@ -444,8 +443,7 @@ namespace TXTReader.Reader
             encodingName = encodingName.ToLower();
             try
             {
-                Encoding encoding = Encoding.GetEncoding(encodingName);
-                return encoding;
+                return Encoding.GetEncoding(encodingName);
             }
             catch
             {
@@ -644,8 +642,7 @@ namespace TXTReader.Reader
                     {
                         using (StreamReader reader = new StreamReader(fileStream))
                         {
-                            String contents = reader.ReadToEnd();
-                            return contents.ToString();
+                            return reader.ReadToEnd();
                         }
                     }
                 }

@@ -89,8 +89,7 @@ namespace TXTReader.Reader
                 return false;
             }
             double percentage = 0;
-            bool result = Double.TryParse(percent, out percentage);
-            if (result)
+            if (Double.TryParse(percent, out percentage))
             {
                 if (percentage >= 0 && percentage < 100)
                 {
